@@ -1,0 +1,327 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using System.Diagnostics;
+
+using Yukarinette;
+using Yukarinette.Distribution.Plugin.Core;
+
+namespace Yukarinette.Distribution.Plugin
+{
+    /// <summary>
+    /// プラグインベース.
+    /// </summary>
+    public class GyHimePlugin : IYukarinetteInterface
+    {
+
+        /// <summary>Config管理クラス</summary>
+        private ConfigManager mConfigManager;
+
+        /// <summary>VoiceroidManager</summary>
+        private Voiceroid2Manager mVoiceroidManager;
+
+        /// <summary>プラグイン名取得</summary>
+        public override string Name
+        {
+            get { return "GynoidTalk/鳴花ヒメ"; }
+        }
+
+        /// <summary>プラグインGUID取得</summary>>
+        public override string GUID
+        {
+            get { return "037AAFF8-A36A-4871-BDAD-4308690CC231"; }
+        }
+
+        /// <summary>
+        /// 初期化
+        /// </summary>
+        public override void Loaded()
+        {
+            Yukarinette.YukarinetteLogger.Instance.Debug("start.");
+            // The config is loaded before the manager is built because Speech passes
+            // mConfigManager.Data on every call.
+            this.mConfigManager = new ConfigManager("GyHime.dll.config");
+            this.mConfigManager.Load(this.Name);
+            this.mVoiceroidManager = new GyHimeManager(this.Name);
+            Yukarinette.YukarinetteLogger.Instance.Debug("end.");
+        }
+
+        /// <summary>
+        /// 終了処理
+        /// </summary>
+        public override void Closed()
+        {
+            Yukarinette.YukarinetteLogger.Instance.Debug("start.");
+            // Settings are saved only here, so edits made in the option window persist only if the
+            // host calls Closed.
+            this.mConfigManager.Save(this.Name);
+            Yukarinette.YukarinetteLogger.Instance.Debug("end.");
+        }
+
+        /// <summary>
+        /// 設定画面表示
+        /// </summary>
+        public override void Setting()
+        {
+            Yukarinette.YukarinetteLogger.Instance.Debug("start.");
+            OptionWindow.Show(this.mConfigManager, this.Name, this.Name);
+            Yukarinette.YukarinetteLogger.Instance.Debug("end.");
+        }
+
+        public override void SpeechRecognitionStart()
+        {
+            Yukarinette.YukarinetteLogger.Instance.Debug("start.");
+            // Create runs on every recognition start; Stop does nothing, so any state Create
+            // builds is kept until the plugin closes.
+            this.mVoiceroidManager.Create();
+            Yukarinette.YukarinetteLogger.Instance.Debug("end.");
+        }
+
+        public override void SpeechRecognitionStop()
+        {
+            Yukarinette.YukarinetteLogger.Instance.Debug("start.");
+            Yukarinette.YukarinetteLogger.Instance.Debug("end.");
+        }
+
+        public override void Speech(string text)
+        {
+            Yukarinette.YukarinetteLogger.Instance.Debug("start.");
+            this.mVoiceroidManager.Speech(text, this.mConfigManager.Data);
+            Yukarinette.YukarinetteLogger.Instance.Debug("end.");
+        }
+    }
+
+    public class GyHimeManager : Voiceroid2Manager, IDisposable
+    {
+        /// <summary>
+        /// The rule list and the replacement dictionary are static and shared by every manager of
+        /// this class, but the load flags and timestamps are per instance, so a second instance
+        /// reloads and clears the shared data on its first call.
+        /// </summary>
+        private static List<CSVDataList> judgeDataList = new List<CSVDataList>();
+        private DateTime dtUpdate = new DateTime(0);
+        private static Dictionary<string, string> DicDataList = new Dictionary<string, string>();
+        private DateTime dtDicUpdate = new DateTime(0);
+        private static Speech.SpeechEngineInfo[] LibraryNames = null;
+        private HttpClient netclient;
+        bool CSVloaded;
+        bool Dicloaded;
+        private static string _LibraryName = "";
+        public GyHimeManager(string voiceroidName) : base(voiceroidName)
+        {
+            _LibraryName = voiceroidName;
+            Yukarinette.YukarinetteLogger.Instance.Debug("start.");
+            // Engine lookup failures are swallowed, which leaves LibraryNames null; this class
+            // never reads it.
+            try { LibraryNames = global::Speech.SpeechController.GetAllSpeechEngine(new Speech.SpeechEngineInfo(), true); } catch { }
+            try
+            {
+                // .NET Framework 4.8 SSL/TLS setup
+                ServicePointManager.Expect100Continue = false;
+                // The OR adds TLS 1.2 and keeps any protocols already enabled; these settings are
+                // process-wide and affect every plugin in the host.
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
+                ServicePointManager.DefaultConnectionLimit = 50;
+                ServicePointManager.MaxServicePoints = 50;
+                AppContext.SetSwitch("System.Net.Http.UseSocketsHttpHandler", true);
+                AppContext.SetSwitch("System.Net.Http.SocketsHttpHandler.Http2Support", true);
+            } catch { }
+            try
+            {
+                this.netclient = new HttpClient(new HttpClientHandler { UseProxy = false });
+                this.netclient.DefaultRequestHeaders.ExpectContinue = false;
+                this.netclient.DefaultRequestHeaders.ConnectionClose = true;
+                this.netclient.Timeout = new TimeSpan(0, 0, 10);
+            } catch { }
+            Yukarinette.YukarinetteLogger.Instance.Debug("end.");
+        }
+
+        public void Dispose()
+        {
+            try { this.netclient?.Dispose(); } catch { }
+        }
+
+        protected override void SpeechControl(string text, ConfigData Data)
+        {
+            Yukarinette.YukarinetteLogger.Instance.Debug("start. text=" + text);
+            // The previous timestamps are captured first, because the change check below compares
+            // them with the file's current time.
+            DateTime dt1 = this.dtUpdate;
+            DateTime dt2 = this.dtDicUpdate;
+
+            try
+            {
+                var fi = new FileInfo(Data.CSVFile);
+                // If the read fails, the file is not reloaded on later calls, since the timestamp
+                // has already been reset and CSVloaded is set whether the read succeeded or not.
+                try { this.dtUpdate = fi.LastWriteTime; } catch (Exception ex2) { this.dtUpdate = fi.CreationTime; }
+                // The file is reloaded on the first call and again whenever its write time differs
+                // from the one stored last, for example after the file is saved while recognition
+                // is running.
+                if (!CSVloaded || (dt1.ToFileTime() != this.dtUpdate.ToFileTime()))
+                {
+                    judgeDataList.Clear();
+                    StreamReader sr = null;
+                    try
+                    {
+                        // The stored timestamp is put back to the previous value, so the next call
+                        // sees the same difference and reads the file again.
+                        this.dtUpdate = dt1;
+                        sr = new StreamReader(Data.CSVFile, Encoding.GetEncoding("Shift_JIS"));
+                        while (!sr.EndOfStream)
+                        {
+                            // Quotes are removed before splitting, so a quoted field that contains
+                            // a comma is still split into two columns.
+                            var DataString = sr.ReadLine().Replace("\"", "").Split(',').ToList();
+                            while (DataString.Count < 9) DataString.Add("");
+                            CSVDataList newData = new CSVDataList();
+                            // Rows with an empty mode or an empty keyword are dropped; any other
+                            // mode text is kept with RunMode 0, which never matches.
+                            if (!string.IsNullOrEmpty(DataString[0]) && !string.IsNullOrEmpty(DataString[1]))
+                            {
+                                newData.RunMode = 0;
+                                if (DataString[0].Trim() == "完全") newData.RunMode = 1;
+                                if (DataString[0].Trim() == "一部") newData.RunMode = 2;
+                                DataString[1] = DataString[1].Replace(" ", "");
+                                newData.Keyword = DataString[1];
+                                // An empty column falls back to the configured default. For
+                                // example, a row like "一部,おはよう,,1.2" sets pitch 1.2 and leaves
+                                // speed, accent and volume at the defaults.
+                                newData.Preset = string.IsNullOrEmpty(DataString[2]) ? Data.VoicePreset : DataString[2];
+                                newData.Pitch = Data.Pitch; newData.Speed = Data.Speed; newData.Accent = Data.Accent; newData.Volume = Data.Volume;
+                                // Each value stays at the default from the line above unless
+                                // TryParse succeeds.
+                                float.TryParse(DataString[3], out newData.Pitch); float.TryParse(DataString[4], out newData.Speed); float.TryParse(DataString[5], out newData.Accent); float.TryParse(DataString[6], out newData.Volume);
+                                judgeDataList.Add(newData);
+                            }
+                        }
+                        Yukarinette.YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
+                    }
+                    catch (Exception e1) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] ファイル読み込み失敗 " + e1.Message); }
+                    finally { sr?.Close(); }
+                    this.CSVloaded = true;
+                }
+            }
+            catch (Exception e5) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] CSV更新確認or読込失敗:" + e5.Message); }
+
+            try
+            {
+                var fi = new FileInfo(Data.DicFile);
+                try { this.dtDicUpdate = fi.LastWriteTime; } catch (Exception ex2) { this.dtDicUpdate = fi.CreationTime; }
+                if (!Dicloaded || (dt2.ToFileTime() != this.dtDicUpdate.ToFileTime()))
+                {
+                    DicDataList.Clear();
+                    StreamReader sr = null;
+                    try
+                    {
+                        this.dtDicUpdate = dt2;
+                        sr = new StreamReader(Data.DicFile, Encoding.GetEncoding("Shift_JIS"));
+                        while (!sr.EndOfStream)
+                        {
+                            var DataString = sr.ReadLine().Replace("\"", "").Split(',').ToList();
+                            while (DataString.Count < 2) DataString.Add("");
+                            // A duplicate key makes Add throw, which ends the read at that row;
+                            // the rows read before it are kept.
+                            if (DataString[0] != "") DicDataList.Add(DataString[0], DataString[1]);
+                        }
+                        Yukarinette.YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
+                    }
+                    catch (Exception e1) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] ファイル読み込み失敗 " + e1.Message); }
+                    finally { sr?.Close(); }
+                    this.Dicloaded = true;
+                }
+            }
+            catch (Exception e5) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] CSV更新確認or読込失敗:" + e5.Message); }
+
+            var voicepreset = Data.VoicePreset;
+            var pSpeed = Data.Speed; var pPitch = Data.Pitch; var pAccent = Data.Accent; var pVolume = Data.Volume;
+            // Name has the form "engine/library", so LCinfo[0] is the engine part and LCinfo[1] is
+            // the library part; a name without '/' would make LCinfo[1] throw.
+            var LCinfo = _LibraryName.Split('/');
+            var NoSettings = Data.NoSettings;
+
+            var work_text = text;
+            // Spaces are removed so the text compares the same way as the keywords, which had
+            // their spaces removed when the file was read.
+            work_text = work_text?.Replace(" ", "");
+
+            var idx = 0;
+            try
+            {
+                lock (judgeDataList)
+                {
+                    foreach (CSVDataList crow in judgeDataList)
+                    {
+                        idx++;
+                        // Rules are checked in file order and the first match wins. A match
+                        // replaces all four values; the preset changes only if its name starts
+                        // with this library's name.
+                        if (crow.RunMode != 0)
+                        {
+                            // If text is null, work_text is null too; the IndexOf call then throws
+                            // and the catch below keeps the default values.
+                            if ((crow.RunMode == 1 && (work_text == crow.Keyword.TrimStart().TrimEnd())) || (crow.RunMode == 2 && work_text.IndexOf(crow.Keyword) >= 0))
+                            {
+                                if (!string.IsNullOrEmpty(crow.Preset) && crow.Preset.IndexOf(LCinfo[1]) == 0) voicepreset = crow.Preset;
+                                pSpeed = crow.Speed; pPitch = crow.Pitch; pAccent = crow.Accent; pVolume = crow.Volume;
+                                Yukarinette.YukarinetteLogger.Instance.Debug("[INFO] 最終判断(" + idx + "行): 認識文字＝" + text);
+                                break;
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception e5) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + idx + "行):" + e5.Message); work_text = text; }
+
+            // Replacements run on the original text with its spaces, in dictionary order, so one
+            // replacement can change the result of an earlier one.
+            foreach (KeyValuePair<string, string> item in DicDataList)
+                text = text.Replace(item.Key, item.Value);
+            if (Data.FixEnglish) text = RomaConvert.RomaToHira(text);
+            // The ending text is added after conversion so the converter never rewrites it.
+            text += Data.FixLastword;
+
+            try
+            {
+                var data = new System.Collections.Generic.Dictionary<string, object>();
+                data["Speed"] = pSpeed; data["Pitch"] = pPitch; data["Accent"] = pAccent; data["Volume"] = pVolume;
+                data["NoSettings"] = NoSettings; data["Text"] = text; data["Engine1"] = LCinfo[1]; data["Engine2"] = LCinfo[0];
+                // A matching preset takes the place of the library name in Engine1.
+                if (!string.IsNullOrEmpty(voicepreset)) data["Engine1"] = voicepreset;
+                var prefix = "PE"; var playengine = "PlayEngine.exe";
+                // The helper is started only when no process with that name is running. The fixed
+                // 3-second wait gives it time to start listening; if it starts more slowly, the
+                // first post fails and only an error is logged.
+                if (Process.GetProcessesByName("PlayEngine").Length == 0)
+                {
+                    ProcessStartInfo procstartinfo = new ProcessStartInfo
+                    {
+                        FileName = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), prefix, playengine),
+                        CreateNoWindow = true,
+                        UseShellExecute = true,
+                        WorkingDirectory = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location),
+                        WindowStyle = Data.DebugMode ? ProcessWindowStyle.Normal : ProcessWindowStyle.Hidden
+                    };
+                    Process.Start(procstartinfo);
+                    Thread.Sleep(3000);
+                }
+                using (var request = new HttpRequestMessage())
+                {
+                    var port = 35740;
+                    var url = string.Format("http://127.0.0.1:{0}/api/play", port);
+                    var content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(data), Encoding.UTF8);
+                    // The call blocks until a reply arrives; ConfigureAwait(false) keeps the
+                    // host's UI thread context from deadlocking the wait.
+                    this.netclient.PostAsync(url, content).ConfigureAwait(false).GetAwaiter().GetResult().Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                }
+            }
+            catch (Exception e3) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] 実行失敗2：" + e3.Message); }
+            Yukarinette.YukarinetteLogger.Instance.Debug("end.");
+        }
+    }
+}

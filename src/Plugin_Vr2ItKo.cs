@@ -1,0 +1,317 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using System.Diagnostics;
+
+using Yukarinette;
+using Yukarinette.Distribution.Plugin.Core;
+
+namespace Yukarinette.Distribution.Plugin
+{
+    /// <summary>
+    /// プラグインベース.
+    /// </summary>
+    public class VoiceroidItakoPlugin : IYukarinetteInterface
+    {
+
+        /// <summary>Config管理クラス</summary>
+        private ConfigManager mConfigManager;
+
+        /// <summary>VoiceroidManager</summary>
+        private Voiceroid2Manager mVoiceroidManager;
+
+        /// <summary>プラグイン名取得</summary>
+        public override string Name
+        {
+            get { return "VOICEROID2/東北 イタコ"; }
+        }
+
+        /// <summary>プラグインGUID取得</summary>>
+        public override string GUID
+        {
+            get { return "FDC042BD-CE16-4313-86B7-F49B06757F35"; }
+        }
+
+        /// <summary>
+        /// 初期化
+        /// </summary>
+        public override void Loaded()
+        {
+            Yukarinette.YukarinetteLogger.Instance.Debug("start.");
+            // This plugin reads the config file of the VOICEROID2Plugin_Akane plugin, and the
+            // settings are kept under this plugin's Name.
+            this.mConfigManager = new ConfigManager("VOICEROID2Plugin_Akane.dll.config");
+            this.mConfigManager.Load(this.Name);
+            this.mVoiceroidManager = new V2ItakoManager(this.Name);
+            Yukarinette.YukarinetteLogger.Instance.Debug("end.");
+        }
+
+        /// <summary>
+        /// 終了処理
+        /// </summary>
+        public override void Closed()
+        {
+            Yukarinette.YukarinetteLogger.Instance.Debug("start.");
+            this.mConfigManager.Save(this.Name);
+            Yukarinette.YukarinetteLogger.Instance.Debug("end.");
+        }
+
+        /// <summary>
+        /// 設定画面表示
+        /// </summary>
+        public override void Setting()
+        {
+            Yukarinette.YukarinetteLogger.Instance.Debug("start.");
+            OptionWindow.Show(this.mConfigManager, this.Name, this.Name);
+            Yukarinette.YukarinetteLogger.Instance.Debug("end.");
+        }
+
+        public override void SpeechRecognitionStart()
+        {
+            Yukarinette.YukarinetteLogger.Instance.Debug("start.");
+            this.mVoiceroidManager.Create();
+            Yukarinette.YukarinetteLogger.Instance.Debug("end.");
+        }
+
+        public override void SpeechRecognitionStop()
+        {
+            Yukarinette.YukarinetteLogger.Instance.Debug("start.");
+            Yukarinette.YukarinetteLogger.Instance.Debug("end.");
+        }
+
+        public override void Speech(string text)
+        {
+            Yukarinette.YukarinetteLogger.Instance.Debug("start.");
+            this.mVoiceroidManager.Speech(text, this.mConfigManager.Data);
+            Yukarinette.YukarinetteLogger.Instance.Debug("end.");
+        }
+    }
+
+    public class V2ItakoManager : Voiceroid2Manager, IDisposable
+    {
+        /// <summary>
+        /// The rule list and the replacement dictionary are static and shared by every manager of
+        /// this class, but the load flags and timestamps are per instance, so a second instance
+        /// reloads and clears the shared data on its first call.
+        /// </summary>
+        private static List<CSVDataList> judgeDataList = new List<CSVDataList>();
+        private DateTime dtUpdate = new DateTime(0);
+        private static Dictionary<string, string> DicDataList = new Dictionary<string, string>();
+        private DateTime dtDicUpdate = new DateTime(0);
+        private static Speech.SpeechEngineInfo[] LibraryNames = null;
+        private static string _LibraryName = "";
+        private HttpClient netclient;
+        bool CSVloaded;
+        bool Dicloaded;
+        public V2ItakoManager(string voiceroidName) : base(voiceroidName)
+        {
+            _LibraryName = voiceroidName;
+            Yukarinette.YukarinetteLogger.Instance.Debug("start.");
+            // If this call throws, LibraryNames stays null, and the 64-bit check below then throws
+            // in turn; the catch there logs it and no speech is played.
+            try { LibraryNames = global::Speech.SpeechController.GetAllSpeechEngine(new Speech.SpeechEngineInfo(), true); } catch { }
+            try
+            {
+                // .NET Framework 4.8 SSL/TLS setup
+                ServicePointManager.Expect100Continue = false;
+                // The OR adds TLS 1.2 and keeps any protocols already enabled; these settings are
+                // process-wide and affect every plugin in the host.
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
+                ServicePointManager.DefaultConnectionLimit = 50;
+                ServicePointManager.MaxServicePoints = 50;
+                AppContext.SetSwitch("System.Net.Http.UseSocketsHttpHandler", true);
+                AppContext.SetSwitch("System.Net.Http.SocketsHttpHandler.Http2Support", true);
+            } catch { }
+            try
+            {
+                this.netclient = new HttpClient(new HttpClientHandler { UseProxy = false });
+                this.netclient.DefaultRequestHeaders.ExpectContinue = false;
+                this.netclient.DefaultRequestHeaders.ConnectionClose = true;
+                this.netclient.Timeout = new TimeSpan(0, 0, 10);
+            } catch { }
+            Yukarinette.YukarinetteLogger.Instance.Debug("end.");
+        }
+
+        public void Dispose()
+        {
+            try { this.netclient?.Dispose(); } catch { }
+        }
+
+        protected override void SpeechControl(string text, ConfigData Data)
+        {
+            Yukarinette.YukarinetteLogger.Instance.Debug("start. text=" + text);
+            // The previous timestamps are captured first, because the change check below compares
+            // them with the file's current time.
+            DateTime dt1 = this.dtUpdate;
+            DateTime dt2 = this.dtDicUpdate;
+
+            try
+            {
+                var fi = new FileInfo(Data.CSVFile);
+                try { this.dtUpdate = fi.LastWriteTime; } catch (Exception ex2) { this.dtUpdate = fi.CreationTime; }
+                if (!CSVloaded || (dt1.ToFileTime() != this.dtUpdate.ToFileTime()))
+                {
+                    judgeDataList.Clear();
+                    StreamReader sr = null;
+                    try
+                    {
+                        // The stored timestamp is put back to the previous value, so the next call
+                        // sees the same difference and reads the file again.
+                        this.dtUpdate = dt1;
+                        sr = new StreamReader(Data.CSVFile, Encoding.GetEncoding("Shift_JIS"));
+                        while (!sr.EndOfStream)
+                        {
+                            // Quotes are removed before splitting, so a quoted field that contains
+                            // a comma is still split into two columns.
+                            var DataString = sr.ReadLine().Replace("\"", "").Split(',').ToList();
+                            while (DataString.Count < 9) DataString.Add("");
+                            CSVDataList newData = new CSVDataList();
+                            // Rows with an empty mode or an empty keyword are dropped; any other
+                            // mode text is kept with RunMode 0, which never matches.
+                            if (!string.IsNullOrEmpty(DataString[0]) && !string.IsNullOrEmpty(DataString[1]))
+                            {
+                                newData.RunMode = 0;
+                                if (DataString[0].Trim() == "完全") newData.RunMode = 1;
+                                if (DataString[0].Trim() == "一部") newData.RunMode = 2;
+                                DataString[1] = DataString[1].Replace(" ", "");
+                                newData.Keyword = DataString[1];
+                                // An empty column falls back to the configured default, and each
+                                // value stays at the default unless TryParse succeeds.
+                                newData.Preset = string.IsNullOrEmpty(DataString[2]) ? Data.VoicePreset : DataString[2];
+                                newData.Pitch = Data.Pitch; newData.Speed = Data.Speed; newData.Accent = Data.Accent; newData.Volume = Data.Volume;
+                                float.TryParse(DataString[3], out newData.Pitch); float.TryParse(DataString[4], out newData.Speed); float.TryParse(DataString[5], out newData.Accent); float.TryParse(DataString[6], out newData.Volume);
+                                judgeDataList.Add(newData);
+                            }
+                        }
+                        Yukarinette.YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
+                    }
+                    catch (Exception e1) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] ファイル読み込み失敗 " + e1.Message); }
+                    finally { sr?.Close(); }
+                    this.CSVloaded = true;
+                }
+            }
+            catch (Exception e5) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] CSV更新確認or読込失敗:" + e5.Message); }
+
+            try
+            {
+                var fi = new FileInfo(Data.DicFile);
+                try { this.dtDicUpdate = fi.LastWriteTime; } catch (Exception ex2) { this.dtDicUpdate = fi.CreationTime; }
+                if (!Dicloaded || (dt2.ToFileTime() != this.dtDicUpdate.ToFileTime()))
+                {
+                    DicDataList.Clear();
+                    StreamReader sr = null;
+                    try
+                    {
+                        this.dtDicUpdate = dt2;
+                        sr = new StreamReader(Data.DicFile, Encoding.GetEncoding("Shift_JIS"));
+                        while (!sr.EndOfStream)
+                        {
+                            var DataString = sr.ReadLine().Replace("\"", "").Split(',').ToList();
+                            while (DataString.Count < 2) DataString.Add("");
+                            // A duplicate key makes Add throw, which ends the read at that row;
+                            // the rows read before it are kept.
+                            if (DataString[0] != "") DicDataList.Add(DataString[0], DataString[1]);
+                        }
+                        Yukarinette.YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
+                    }
+                    catch (Exception e1) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] ファイル読み込み失敗 " + e1.Message); }
+                    finally { sr?.Close(); }
+                    this.Dicloaded = true;
+                }
+            }
+            catch (Exception e5) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] CSV更新確認or読込失敗:" + e5.Message); }
+
+            var voicepreset = Data.VoicePreset;
+            var pSpeed = Data.Speed; var pPitch = Data.Pitch; var pAccent = Data.Accent; var pVolume = Data.Volume;
+            // Name is "VOICEROID2/東北 イタコ", so LCinfo[0] is "VOICEROID2" and LCinfo[1] is "東北 イタコ".
+            var LCinfo = _LibraryName.Split('/');
+            var NoSettings = Data.NoSettings;
+
+            var work_text = text;
+            work_text = work_text?.Replace(" ", "");
+
+            var idx = 0;
+            try
+            {
+                lock (judgeDataList)
+                {
+                    foreach (CSVDataList crow in judgeDataList)
+                    {
+                        idx++;
+                        if (crow.RunMode != 0)
+                        {
+                            // Rules are checked in file order and the first match wins. If text is
+                            // null, IndexOf throws and the default values are used.
+                            if ((crow.RunMode == 1 && (work_text == crow.Keyword.TrimStart().TrimEnd())) || (crow.RunMode == 2 && work_text.IndexOf(crow.Keyword) >= 0))
+                            {
+                                if (!string.IsNullOrEmpty(crow.Preset) && crow.Preset.IndexOf(LCinfo[1]) == 0) voicepreset = crow.Preset;
+                                pSpeed = crow.Speed; pPitch = crow.Pitch; pAccent = crow.Accent; pVolume = crow.Volume;
+                                Yukarinette.YukarinetteLogger.Instance.Debug("[INFO] 最終判断(" + idx + "行): 認識文字＝" + text);
+                                break;
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception e5) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + idx + "行):" + e5.Message); work_text = text; }
+
+            // Replacements run on the original text with its spaces, in dictionary order, so one
+            // replacement can change the result of an earlier one.
+            foreach (KeyValuePair<string, string> item in DicDataList)
+                text = text.Replace(item.Key, item.Value);
+            if (Data.FixEnglish) text = RomaConvert.RomaToHira(text);
+            text += Data.FixLastword;
+
+            try
+            {
+                var data = new System.Collections.Generic.Dictionary<string, object>();
+                data["Speed"] = pSpeed; data["Pitch"] = pPitch; data["Accent"] = pAccent; data["Volume"] = pVolume;
+                data["NoSettings"] = NoSettings; data["Text"] = text; data["Engine1"] = LCinfo[1]; data["Engine2"] = LCinfo[0];
+                if (!string.IsNullOrEmpty(voicepreset)) data["Engine1"] = voicepreset;
+                var prefix = "PE"; var playengine = "PlayEngine.exe";
+                // The 64-bit helper is chosen when the engine entry that matches Engine1 and
+                // Engine2 reports a 64-bit process, or when the host itself runs as 64-bit.
+                if (LibraryNames.Where(item => (item.LibraryName == (string)data["Engine1"] && item.EngineName == (string)data["Engine2"])).Select(item => item.Is64BitProcess).Count() > 0 && LibraryNames.Where(item => (item.LibraryName == (string)data["Engine1"] && item.EngineName == (string)data["Engine2"])).Select(item => item.Is64BitProcess).First() || Environment.Is64BitProcess)
+                {
+                    prefix = "PE64";
+                    playengine = "PlayEngine64.exe";
+                }
+                // This check uses the host's bitness rather than the helper chosen above, so a
+                // 32-bit host that needs the 64-bit helper looks for the wrong process name.
+                if (Process.GetProcessesByName(Environment.Is64BitProcess ? "PlayEngine64" : "PlayEngine").Length == 0)
+                {
+                    ProcessStartInfo procstartinfo = new ProcessStartInfo
+                    {
+                        FileName = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), prefix, playengine),
+                        CreateNoWindow = true,
+                        UseShellExecute = true,
+                        WorkingDirectory = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location),
+                        WindowStyle = Data.DebugMode ? ProcessWindowStyle.Normal : ProcessWindowStyle.Hidden
+                    };
+                    Process.Start(procstartinfo);
+                    // The fixed 3-second wait gives the helper time to start listening; if it
+                    // starts more slowly, the first post fails and only an error is logged.
+                    Thread.Sleep(3000);
+                }
+                using (var request = new HttpRequestMessage())
+                {
+                    // The port also follows the host's bitness: 35741 for a 64-bit host and 35740
+                    // for a 32-bit host.
+                    var port = Environment.Is64BitProcess ? 35741 : 35740;
+                    var url = string.Format("http://127.0.0.1:{0}/api/play", port);
+                    var content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(data), Encoding.UTF8);
+                    // The call blocks until a reply arrives; ConfigureAwait(false) keeps the
+                    // host's UI thread context from deadlocking the wait.
+                    this.netclient.PostAsync(url, content).ConfigureAwait(false).GetAwaiter().GetResult().Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                }
+            }
+            catch (Exception e3) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] 実行失敗2：" + e3.Message); }
+            Yukarinette.YukarinetteLogger.Instance.Debug("end.");
+        }
+    }
+}

@@ -1,0 +1,360 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+using Newtonsoft.Json;
+using Speech;
+using Yukarinette.Distribution.Plugin.Core;
+namespace Yukarinette.Distribution.Plugin
+{
+    /// <summary>
+    /// Reads the keyword CSV and replacement dictionary, picks voice settings per utterance and
+    /// posts the request to the local playback helper.
+    /// </summary>
+    public class YukariManager : Voiceroid2Manager, IDisposable
+    {
+        /// <summary>
+        /// Static, so parsed rows are shared by every YukariManager instance.
+        /// </summary>
+        private static List<CSVDataList> judgeDataList = new List<CSVDataList>();
+
+        private static Dictionary<string, string> DicDataList = new Dictionary<string, string>();
+
+        private static SpeechEngineInfo[] LibraryNames = null;
+
+        /// <summary>
+        /// Static and overwritten by each constructor, so the last instance created decides engine
+        /// and library for all.
+        /// </summary>
+        private static string _LibraryName = "";
+
+        private HttpClient netclient;
+
+        private bool CSVloaded = false;
+
+        private bool Dicloaded = false;
+
+        private DateTime dtUpdate = new DateTime(0);
+
+        private DateTime dtDicUpdate = new DateTime(0);
+
+        public YukariManager(string voiceroidName)
+            : base(voiceroidName)
+        {
+            _LibraryName = voiceroidName;
+            YukarinetteLogger.Instance.Debug("start.");
+            try
+            {
+                // On failure LibraryNames stays null and the later 64-bit lookup throws, so every
+                // request is logged and dropped.
+                LibraryNames = SpeechController.GetAllSpeechEngine(new SpeechEngineInfo(), true);
+            }
+            catch
+            {
+            }
+            try
+            {
+                // These are process-wide settings that also apply to the host and other plugins.
+                ServicePointManager.Expect100Continue = false;
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
+                ServicePointManager.DefaultConnectionLimit = 50;
+                ServicePointManager.MaxServicePoints = 50;
+                AppContext.SetSwitch("System.Net.Http.UseSocketsHttpHandler", isEnabled: true);
+                AppContext.SetSwitch("System.Net.Http.SocketsHttpHandler.Http2Support", isEnabled: true);
+            }
+            catch
+            {
+            }
+            try
+            {
+                HttpClientHandler clienthander = new HttpClientHandler();
+                clienthander.UseProxy = false;
+                netclient = new HttpClient(clienthander);
+                netclient.DefaultRequestHeaders.ExpectContinue = false;
+                // Closing each connection avoids reusing a stale socket after the helper restarts.
+                netclient.DefaultRequestHeaders.ConnectionClose = true;
+                // Speech blocks the caller, so this caps the wait when the helper is down.
+                netclient.Timeout = TimeSpan.FromSeconds(10.0);
+            }
+            catch
+            {
+            }
+            YukarinetteLogger.Instance.Debug("end.");
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                netclient?.Dispose();
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// 読み上げ
+        /// </summary>
+        /// <param name="text">読み上げテキスト</param>
+        /// <param name="Data">設定データ</param>
+        protected override void SpeechControl(string text, ConfigData Data)
+        {
+            YukarinetteLogger.Instance.Debug("start. text=" + text);
+            // Old stamps are kept so a failed read can restore them and retry on the next call.
+            DateTime dtOld = dtUpdate;
+            DateTime dtOldDic = dtDicUpdate;
+            try
+            {
+                FileInfo fileInfo = new FileInfo(Data.CSVFile);
+                try
+                {
+                    dtUpdate = fileInfo.LastWriteTime;
+                }
+                catch (Exception)
+                {
+                    dtUpdate = fileInfo.CreationTime;
+                }
+                if (!CSVloaded || dtOld.ToFileTime() != dtUpdate.ToFileTime())
+                {
+                    judgeDataList.Clear();
+                    StreamReader readFile = null;
+                    try
+                    {
+                        // Restoring the old stamp means a read that throws is retried next time.
+                        dtUpdate = dtOld;
+                        readFile = new StreamReader(Data.CSVFile, Encoding.GetEncoding("Shift_JIS"));
+                        while (!readFile.EndOfStream)
+                        {
+                            // Quotes are stripped and every comma splits, so fields cannot contain
+                            // commas.
+                            List<string> datalist = readFile.ReadLine().Replace("\"", "").Split(',').ToList();
+                            // Padding to 9 fields keeps the indexes below in range for short
+                            // lines.
+                            while (datalist.Count < 9)
+                            {
+                                datalist.Add("");
+                            }
+                            CSVDataList csvData = new CSVDataList();
+                            // Rows with empty mode or keyword are skipped; an unknown mode is kept
+                            // as RunMode 0 and never matches.
+                            if (!string.IsNullOrEmpty(datalist[0]) && !string.IsNullOrEmpty(datalist[1]))
+                            {
+                                csvData.RunMode = 0;
+                                if (datalist[0].Trim() == "完全")
+                                {
+                                    csvData.RunMode = 1;
+                                }
+                                if (datalist[0].Trim() == "一部")
+                                {
+                                    csvData.RunMode = 2;
+                                }
+                                datalist[1] = datalist[1].Replace(" ", "");
+                                csvData.Keyword = datalist[1];
+                                // Empty fields fall back to the config values, so blank means
+                                // default, not zero.
+                                csvData.Preset = (string.IsNullOrEmpty(datalist[2]) ? Data.VoicePreset : datalist[2]);
+                                csvData.Pitch = Data.Pitch;
+                                csvData.Speed = Data.Speed;
+                                csvData.Accent = Data.Accent;
+                                csvData.Volume = Data.Volume;
+                                float value;
+                                if (float.TryParse(datalist[3], out value)) csvData.Pitch = value;
+                                if (float.TryParse(datalist[4], out value)) csvData.Speed = value;
+                                if (float.TryParse(datalist[5], out value)) csvData.Accent = value;
+                                if (float.TryParse(datalist[6], out value)) csvData.Volume = value;
+                                judgeDataList.Add(csvData);
+                            }
+                        }
+                        YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
+                    }
+                    catch (Exception e)
+                    {
+                        YukarinetteLogger.Instance.Debug("[ERROR] ファイル読み込み失敗 " + e.Message);
+                    }
+                    finally
+                    {
+                        readFile?.Close();
+                    }
+                    CSVloaded = true;
+                }
+            }
+            catch (Exception e2)
+            {
+                YukarinetteLogger.Instance.Debug("[ERROR] CSV更新確認or読込失敗:" + e2.Message);
+            }
+            try
+            {
+                FileInfo fileInfo2 = new FileInfo(Data.DicFile);
+                try
+                {
+                    dtDicUpdate = fileInfo2.LastWriteTime;
+                }
+                catch (Exception)
+                {
+                    dtDicUpdate = fileInfo2.CreationTime;
+                }
+                if (!Dicloaded || dtOldDic.ToFileTime() != dtDicUpdate.ToFileTime())
+                {
+                    DicDataList.Clear();
+                    StreamReader readFile2 = null;
+                    try
+                    {
+                        dtDicUpdate = dtOldDic;
+                        readFile2 = new StreamReader(Data.DicFile, Encoding.GetEncoding("Shift_JIS"));
+                        while (!readFile2.EndOfStream)
+                        {
+                            List<string> datalist2 = readFile2.ReadLine().Replace("\"", "").Split(',').ToList();
+                            while (datalist2.Count < 2)
+                            {
+                                datalist2.Add("");
+                            }
+                            if (datalist2[0] != "")
+                            {
+                                // A duplicate key throws and ends the read; earlier entries stay.
+                                DicDataList.Add(datalist2[0], datalist2[1]);
+                            }
+                        }
+                        YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
+                    }
+                    catch (Exception e3)
+                    {
+                        YukarinetteLogger.Instance.Debug("[ERROR] ファイル読み込み失敗 " + e3.Message);
+                    }
+                    finally
+                    {
+                        readFile2?.Close();
+                    }
+                    Dicloaded = true;
+                }
+            }
+            catch (Exception e4)
+            {
+                YukarinetteLogger.Instance.Debug("[ERROR] CSV更新確認or読込失敗:" + e4.Message);
+            }
+            String preset = Data.VoicePreset;
+            float speed = Data.Speed;
+            float pitch = Data.Pitch;
+            float accent = Data.Accent;
+            float volume = Data.Volume;
+            string[] AE = _LibraryName.Split('/');
+            bool NoSetting = Data.NoSettings;
+            string comparestring = text;
+            // Spaces are ignored for matching only; the spoken text keeps them.
+            comparestring = comparestring?.Replace(" ", "");
+            int row = 0;
+            try
+            {
+                lock (judgeDataList)
+                {
+                    foreach (CSVDataList item in judgeDataList)
+                    {
+                        row++;
+                        if (item.RunMode == 0)
+                        {
+                            continue;
+                        }
+                        // First matching row in file order wins; mode 1 is whole-text equality,
+                        // mode 2 is containment.
+                        if (item.RunMode == 1 && (comparestring == item.Keyword.TrimStart(new char[0]).TrimEnd(new char[0])) || item.RunMode == 2 && comparestring.IndexOf(item.Keyword) >= 0)
+                        {
+                            // A preset is taken only if it starts with this plugin's library name;
+                            // the numbers apply regardless.
+                            if (!string.IsNullOrEmpty(item.Preset) && item.Preset.IndexOf(AE[1]) == 0)
+                            {
+                                preset = item.Preset;
+                            }
+                            speed = item.Speed;
+                            pitch = item.Pitch;
+                            accent = item.Accent;
+                            volume = item.Volume;
+                            YukarinetteLogger.Instance.Debug("[INFO] 最終判断(" + row + "行): 認識文字＝" + text);
+                            break;
+                        }
+                    }
+                }
+            }
+            catch (Exception e7)
+            {
+                YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + row + "行):" + e7.Message);
+                comparestring = text;
+            }
+            // Applied in dictionary order, so later entries see earlier replacements.
+            foreach (KeyValuePair<string, string> keyValuePair in DicDataList)
+            {
+                text = text.Replace(keyValuePair.Key, keyValuePair.Value);
+            }
+            if (Data.FixEnglish)
+            {
+                text = RomaConvert.RomaToHira(text);
+            }
+            text += Data.FixLastword;
+            try
+            {
+                var dic = new Dictionary<string, object>();
+                dic["Speed"] = speed;
+                dic["Pitch"] = pitch;
+                dic["Accent"] = accent;
+                dic["Volume"] = volume;
+                dic["NoSettings"] = NoSetting;
+                dic["Text"] = text;
+                dic["Engine1"] = AE[1];
+                // For "VOICEROID2/結月 ゆかり", Engine2 is "VOICEROID2" and Engine1 is "結月 ゆかり" unless
+                // a preset replaces it.
+                dic["Engine2"] = AE[0];
+
+                if (!string.IsNullOrEmpty(preset))
+                {
+                    dic["Engine1"] = preset;
+                }
+
+                string playengine = "PE";
+                string playexe = "PlayEngine.exe";
+                if (LibraryNames.Where(item => item.EngineName == (string)dic["Engine2"] && item.LibraryName == (string)dic["Engine1"]).Select(item => item.Is64BitProcess).Count() > 0 &&
+                    LibraryNames.Where(item => item.EngineName == (string)dic["Engine2"] && item.LibraryName == (string)dic["Engine1"]).Select(item => item.Is64BitProcess).First() == true ||
+                    Environment.Is64BitProcess)
+                {
+                    playengine = "PE64";
+                    playexe = "PlayEngine64.exe";
+                }
+                // The running check uses this process's bitness, which may differ from the exe
+                // chosen above.
+                if (Process.GetProcessesByName(Environment.Is64BitProcess ? "PlayEngine64" : "PlayEngine").Length == 0)
+                {
+                    ProcessStartInfo psi = new ProcessStartInfo();
+                    psi.FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), playengine ?? "", playexe ?? "");
+                    psi.CreateNoWindow = true;
+                    psi.UseShellExecute = true;
+                    psi.WorkingDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                    psi.WindowStyle = (Data.DebugMode ? ProcessWindowStyle.Normal : ProcessWindowStyle.Hidden);
+                    Process.Start(psi);
+                    // Gives a newly started helper time to listen, blocking this thread for 3
+                    // seconds.
+                    System.Threading.Thread.Sleep(3000);
+                }
+
+                using (var message = new HttpRequestMessage())
+                {
+                    // The port follows only this process's bitness: 35741 for 64-bit, 35740
+                    // otherwise.
+                    int APIport = Environment.Is64BitProcess ? 35741 : 35740;
+                    string playUrl = String.Format("http://127.0.0.1:{0}/api/play", APIport);
+                    HttpContent content = new StringContent(JsonConvert.SerializeObject(dic), Encoding.UTF8);
+                    var response = netclient.PostAsync(playUrl, content).ConfigureAwait(false).GetAwaiter().GetResult();
+                    var responseString = response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                }
+            }
+            catch (Exception e)
+            {
+                YukarinetteLogger.Instance.Debug("[ERROR] 実行失敗2：" + e.Message);
+            }
+
+            YukarinetteLogger.Instance.Debug("end.");
+        }
+    }
+}
