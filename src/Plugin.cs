@@ -157,8 +157,8 @@ namespace Yukarinette.Distribution.Plugin
             try
             {
                 var fi = new FileInfo(Data.CSVFile);
-                // If the read fails, the file is not reloaded on later calls, since the timestamp
-                // has already been reset and CSVloaded is set whether the read succeeded or not.
+                // The new timestamp is kept only after a successful read, so a failed read is
+                // tried again on the next call even though CSVloaded is set.
                 try { this.dtUpdate = fi.LastWriteTime; } catch (Exception ex2) { this.dtUpdate = fi.CreationTime; }
                 // The file is reloaded on the first call and again whenever its write time differs
                 // from the one stored last, for example after the file is saved while recognition
@@ -196,11 +196,12 @@ namespace Yukarinette.Distribution.Plugin
                                 newData.Pitch = Data.Pitch; newData.Speed = Data.Speed; newData.Accent = Data.Accent; newData.Volume = Data.Volume;
                                 // Each value stays at the default from the line above unless
                                 // TryParse succeeds.
-                                float.TryParse(DataString[3], out newData.Pitch); float.TryParse(DataString[4], out newData.Speed); float.TryParse(DataString[5], out newData.Accent); float.TryParse(DataString[6], out newData.Volume);
+                                float parsed; if (float.TryParse(DataString[3], out parsed)) newData.Pitch = parsed; if (float.TryParse(DataString[4], out parsed)) newData.Speed = parsed; if (float.TryParse(DataString[5], out parsed)) newData.Accent = parsed; if (float.TryParse(DataString[6], out parsed)) newData.Volume = parsed;
                                 judgeDataList.Add(newData);
                             }
                         }
                         Yukarinette.YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
+                        this.dtUpdate = fi.LastWriteTime;
                     }
                     catch (Exception e1) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] ファイル読み込み失敗 " + e1.Message); }
                     finally { sr?.Close(); }
@@ -230,6 +231,7 @@ namespace Yukarinette.Distribution.Plugin
                             if (DataString[0] != "") DicDataList.Add(DataString[0], DataString[1]);
                         }
                         Yukarinette.YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
+                        this.dtDicUpdate = fi.LastWriteTime;
                     }
                     catch (Exception e1) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] ファイル読み込み失敗 " + e1.Message); }
                     finally { sr?.Close(); }

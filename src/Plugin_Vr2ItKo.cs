@@ -184,11 +184,12 @@ namespace Yukarinette.Distribution.Plugin
                                 // value stays at the default unless TryParse succeeds.
                                 newData.Preset = string.IsNullOrEmpty(DataString[2]) ? Data.VoicePreset : DataString[2];
                                 newData.Pitch = Data.Pitch; newData.Speed = Data.Speed; newData.Accent = Data.Accent; newData.Volume = Data.Volume;
-                                float.TryParse(DataString[3], out newData.Pitch); float.TryParse(DataString[4], out newData.Speed); float.TryParse(DataString[5], out newData.Accent); float.TryParse(DataString[6], out newData.Volume);
+                                float parsed; if (float.TryParse(DataString[3], out parsed)) newData.Pitch = parsed; if (float.TryParse(DataString[4], out parsed)) newData.Speed = parsed; if (float.TryParse(DataString[5], out parsed)) newData.Accent = parsed; if (float.TryParse(DataString[6], out parsed)) newData.Volume = parsed;
                                 judgeDataList.Add(newData);
                             }
                         }
                         Yukarinette.YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
+                        this.dtUpdate = fi.LastWriteTime;
                     }
                     catch (Exception e1) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] ファイル読み込み失敗 " + e1.Message); }
                     finally { sr?.Close(); }
@@ -218,6 +219,7 @@ namespace Yukarinette.Distribution.Plugin
                             if (DataString[0] != "") DicDataList.Add(DataString[0], DataString[1]);
                         }
                         Yukarinette.YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
+                        this.dtDicUpdate = fi.LastWriteTime;
                     }
                     catch (Exception e1) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] ファイル読み込み失敗 " + e1.Message); }
                     finally { sr?.Close(); }

@@ -183,6 +183,7 @@ namespace Yukarinette.Distribution.Plugin
                             }
                         }
                         YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
+                        dtUpdate = fileInfo.LastWriteTime;
                     }
                     catch (Exception e)
                     {
@@ -235,6 +236,7 @@ namespace Yukarinette.Distribution.Plugin
                             }
                         }
                         YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
+                        dtDicUpdate = fileInfo2.LastWriteTime;
                     }
                     catch (Exception e3)
                     {

@@ -172,6 +172,7 @@ namespace Yukarinette.Distribution.Plugin
                             }
                         }
                         YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
+                        dtUpdate = fileInfo.LastWriteTime;
                     }
                     catch (Exception e)
                     {
@@ -221,6 +222,7 @@ namespace Yukarinette.Distribution.Plugin
                             }
                         }
                         YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
+                        dtDicUpdate = fileInfo2.LastWriteTime;
                     }
                     catch (Exception e3)
                     {
