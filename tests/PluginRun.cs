@@ -31,7 +31,6 @@ namespace Yukarinette.Tests
 
         public static IEnumerable<object[]> AllPlugins => Plugins.Select(type => new object[] { type });
 
-        private readonly int[] mHelpersBefore = HelperIds();
         private int mLogLines = File.Exists(LogPath) ? File.ReadAllLines(LogPath).Length : 0;
         private readonly List<string> mFiles = new List<string>();
 
@@ -39,7 +38,7 @@ namespace Yukarinette.Tests
 
         public PluginRun(Type pluginType)
         {
-            Assert.True(mHelpersBefore.Length == 0, "A helper is already running: stop it first.");
+            Assert.True(HelperIds().Length == 0, "A helper is already running: stop it first.");
             Plugin = (IYukarinetteInterface)Activator.CreateInstance(pluginType);
             Plugin.Loaded();
             Plugin.SpeechRecognitionStart();
@@ -81,7 +80,8 @@ namespace Yukarinette.Tests
 
         public void Dispose()
         {
-            foreach (var id in HelperIds().Except(mHelpersBefore))
+            // None ran before this run, so every helper now running was started by it.
+            foreach (var id in HelperIds())
             {
                 var helper = Process.GetProcessById(id);
                 helper.Kill();
