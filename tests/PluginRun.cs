@@ -42,6 +42,10 @@ namespace Yukarinette.Tests
             Plugin = (IYukarinetteInterface)Activator.CreateInstance(pluginType);
             Plugin.Loaded();
             Plugin.SpeechRecognitionStart();
+            // The managers keep their rows in static lists: empty files of its own make the first
+            // phrase read both lists afresh, whatever an earlier run left in them.
+            Data.CSVFile = WriteFile("empty_rules.csv");
+            Data.DicFile = WriteFile("empty_dic.csv");
         }
 
         public string Library => Plugin.Name.Split('/')[1];
