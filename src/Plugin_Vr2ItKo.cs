@@ -160,8 +160,8 @@ namespace Yukarinette.Distribution.Plugin
                     StreamReader sr = null;
                     try
                     {
-                        // The stored timestamp is put back to the previous value, so the next call
-                        // sees the same difference and reads the file again.
+                        // The stored timestamp is put back to the previous value until the read
+                        // succeeds, so a failed read is tried again on the next call.
                         this.dtUpdate = dt1;
                         sr = new StreamReader(Data.CSVFile, Encoding.GetEncoding("Shift_JIS"));
                         while (!sr.EndOfStream)
