@@ -34,7 +34,7 @@ namespace Yukarinette.Distribution.Plugin
         /// <summary>
         /// Split on '/' later; index 1 must exist.
         /// </summary>
-        private static string _LibraryName = "";
+        private string _LibraryName = "";
 
         private HttpClient netclient;
 
@@ -245,9 +245,9 @@ namespace Yukarinette.Distribution.Plugin
                             {
                                 csvHead.Add("");
                             }
-                            if (csvHead[0] != "")
+                            // A repeated word keeps its first reading; the rows after it are still read.
+                            if (csvHead[0] != "" && !DicDataList.ContainsKey(csvHead[0]))
                             {
-                                // A duplicate key throws and stops loading the rest of the file.
                                 DicDataList.Add(csvHead[0], csvHead[1]); // リスト（配列）に読み込んで格納
                             }
                         }

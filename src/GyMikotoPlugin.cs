@@ -62,6 +62,7 @@ namespace Yukarinette.Distribution.Plugin
 
             // Assumes Loaded already created the manager.
             this.mConfigManager.Save(Name);
+            (this.mVoiceroidManager as System.IDisposable)?.Dispose();
 
             YukarinetteLogger.Instance.Debug("end.");
         }

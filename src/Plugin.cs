@@ -60,6 +60,7 @@ namespace Yukarinette.Distribution.Plugin
             // Settings are saved only here, so edits made in the option window persist only if the
             // host calls Closed.
             this.mConfigManager.Save(this.Name);
+            (this.mVoiceroidManager as IDisposable)?.Dispose();
             Yukarinette.YukarinetteLogger.Instance.Debug("end.");
         }
 
@@ -111,7 +112,7 @@ namespace Yukarinette.Distribution.Plugin
         private HttpClient netclient;
         bool CSVloaded;
         bool Dicloaded;
-        private static string _LibraryName = "";
+        private string _LibraryName = "";
         public GyHimeManager(string voiceroidName) : base(voiceroidName)
         {
             _LibraryName = voiceroidName;
@@ -226,9 +227,8 @@ namespace Yukarinette.Distribution.Plugin
                         {
                             var DataString = sr.ReadLine().Replace("\"", "").Split(',').ToList();
                             while (DataString.Count < 2) DataString.Add("");
-                            // A duplicate key makes Add throw, which ends the read at that row;
-                            // the rows read before it are kept.
-                            if (DataString[0] != "") DicDataList.Add(DataString[0], DataString[1]);
+                            // A repeated word keeps its first reading; the rows after it are still read.
+                            if (DataString[0] != "" && !DicDataList.ContainsKey(DataString[0])) DicDataList.Add(DataString[0], DataString[1]);
                         }
                         Yukarinette.YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
                         this.dtDicUpdate = fi.LastWriteTime;

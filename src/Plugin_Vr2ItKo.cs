@@ -58,6 +58,7 @@ namespace Yukarinette.Distribution.Plugin
         {
             Yukarinette.YukarinetteLogger.Instance.Debug("start.");
             this.mConfigManager.Save(this.Name);
+            (this.mVoiceroidManager as IDisposable)?.Dispose();
             Yukarinette.YukarinetteLogger.Instance.Debug("end.");
         }
 
@@ -104,7 +105,7 @@ namespace Yukarinette.Distribution.Plugin
         private static Dictionary<string, string> DicDataList = new Dictionary<string, string>();
         private DateTime dtDicUpdate = new DateTime(0);
         private static Speech.SpeechEngineInfo[] LibraryNames = null;
-        private static string _LibraryName = "";
+        private string _LibraryName = "";
         private HttpClient netclient;
         bool CSVloaded;
         bool Dicloaded;
@@ -214,9 +215,8 @@ namespace Yukarinette.Distribution.Plugin
                         {
                             var DataString = sr.ReadLine().Replace("\"", "").Split(',').ToList();
                             while (DataString.Count < 2) DataString.Add("");
-                            // A duplicate key makes Add throw, which ends the read at that row;
-                            // the rows read before it are kept.
-                            if (DataString[0] != "") DicDataList.Add(DataString[0], DataString[1]);
+                            // A repeated word keeps its first reading; the rows after it are still read.
+                            if (DataString[0] != "" && !DicDataList.ContainsKey(DataString[0])) DicDataList.Add(DataString[0], DataString[1]);
                         }
                         Yukarinette.YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
                         this.dtDicUpdate = fi.LastWriteTime;
@@ -283,9 +283,8 @@ namespace Yukarinette.Distribution.Plugin
                     prefix = "PE64";
                     playengine = "PlayEngine64.exe";
                 }
-                // This check uses the host's bitness rather than the helper chosen above, so a
-                // 32-bit host that needs the 64-bit helper looks for the wrong process name.
-                if (Process.GetProcessesByName(Environment.Is64BitProcess ? "PlayEngine64" : "PlayEngine").Length == 0)
+                // The running check looks for the helper chosen above.
+                if (Process.GetProcessesByName(prefix == "PE64" ? "PlayEngine64" : "PlayEngine").Length == 0)
                 {
                     ProcessStartInfo procstartinfo = new ProcessStartInfo
                     {
@@ -302,9 +301,8 @@ namespace Yukarinette.Distribution.Plugin
                 }
                 using (var request = new HttpRequestMessage())
                 {
-                    // The port also follows the host's bitness: 35741 for a 64-bit host and 35740
-                    // for a 32-bit host.
-                    var port = Environment.Is64BitProcess ? 35741 : 35740;
+                    // The port is the chosen helper's: 35741 for PlayEngine64, 35740 otherwise.
+                    var port = prefix == "PE64" ? 35741 : 35740;
                     var url = string.Format("http://127.0.0.1:{0}/api/play", port);
                     var content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(data), Encoding.UTF8);
                     // The call blocks until a reply arrives; ConfigureAwait(false) keeps the

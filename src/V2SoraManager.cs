@@ -28,10 +28,9 @@ namespace Yukarinette.Distribution.Plugin
         private static SpeechEngineInfo[] LibraryNames = null;
 
         /// <summary>
-        /// Static and overwritten by each constructor; the last created instance decides the engine
-        /// and library for all of them.
+        /// Set by the constructor, so each instance keeps the engine and library of its own name.
         /// </summary>
-        private static string _LibraryName = "";
+        private string _LibraryName = "";
 
         private HttpClient netclient;
 
@@ -228,10 +227,9 @@ namespace Yukarinette.Distribution.Plugin
                             {
                                 datalist2.Add("");
                             }
-                            if (datalist2[0] != "")
+                            // A repeated word keeps its first reading; the rows after it are still read.
+                            if (datalist2[0] != "" && !DicDataList.ContainsKey(datalist2[0]))
                             {
-                                // A repeated key throws, which ends the read there; entries before
-                                // it stay loaded.
                                 DicDataList.Add(datalist2[0], datalist2[1]);
                             }
                         }
@@ -344,9 +342,8 @@ namespace Yukarinette.Distribution.Plugin
                     playengine = "PE64";
                     playexe = "PlayEngine64.exe";
                 }
-                // The running check looks by this process's bitness, which can differ from the exe
-                // chosen above, so a second helper may be started.
-                if (Process.GetProcessesByName(Environment.Is64BitProcess ? "PlayEngine64" : "PlayEngine").Length == 0)
+                // The running check looks for the helper chosen above.
+                if (Process.GetProcessesByName(playengine == "PE64" ? "PlayEngine64" : "PlayEngine").Length == 0)
                 {
                     ProcessStartInfo psi = new ProcessStartInfo();
                     psi.FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), playengine ?? "", playexe ?? "");
@@ -362,9 +359,8 @@ namespace Yukarinette.Distribution.Plugin
 
                 using (var message = new HttpRequestMessage())
                 {
-                    // The port depends only on this process's bitness, so a 32-bit process always
-                    // posts to 35740 even if the 64-bit helper was started.
-                    int APIport = Environment.Is64BitProcess ? 35741 : 35740;
+                    // The port is the chosen helper's: 35741 for PlayEngine64, 35740 otherwise.
+                    int APIport = playengine == "PE64" ? 35741 : 35740;
                     string playUrl = String.Format("http://127.0.0.1:{0}/api/play", APIport);
                     HttpContent content = new StringContent(JsonConvert.SerializeObject(dic), Encoding.UTF8);
                     // Any HTTP status is accepted; only a thrown error or timeout is logged.

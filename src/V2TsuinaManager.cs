@@ -40,7 +40,7 @@ namespace Yukarinette.Distribution.Plugin
         /// Holds the plugin name in the form "engine/library"; SpeechControl splits it on '/' and
         /// reads index 1, so a name without a slash makes that index throw.
         /// </summary>
-        private static string _LibraryName = "";
+        private string _LibraryName = "";
 
         private HttpClient netclient;
 
@@ -277,10 +277,9 @@ namespace Yukarinette.Distribution.Plugin
                             {
                                 csvHead.Add("");
                             }
-                            if (csvHead[0] != "")
+                            // A repeated word keeps its first reading; the rows after it are still read.
+                            if (csvHead[0] != "" && !DicDataList.ContainsKey(csvHead[0]))
                             {
-                                // Dictionary.Add throws on a duplicate key; that aborts the rest
-                                // of the file and is only logged.
                                 DicDataList.Add(csvHead[0], csvHead[1]); // リスト（配列）に読み込んで格納
                             }
                         }
@@ -428,7 +427,7 @@ namespace Yukarinette.Distribution.Plugin
                 }
 
                 // プレイエンジンが起動していなければプレイエンジンを起動する
-                if (Process.GetProcessesByName(Environment.Is64BitProcess ? "PlayEngine64" : "PlayEngine").Length == 0)
+                if (Process.GetProcessesByName(platform == "PE64" ? "PlayEngine64" : "PlayEngine").Length == 0)
                 {
                     // UseShellExecute is true, so CreateNoWindow is ignored and WindowStyle
                     // controls visibility.
@@ -450,11 +449,11 @@ namespace Yukarinette.Distribution.Plugin
                 using (var request = new HttpRequestMessage())
                 {
                     // プレイエンジンのAPIポート番号を決める
-                    var apiPort = Environment.Is64BitProcess
+                    var apiPort = platform == "PE64"
                         ? 35741
                         : 35740;
-                    // The port follows the host's bitness (35741 for 64-bit, 35740 for 32-bit),
-                    // matching which engine process is checked for above.
+                    // The port is the chosen engine's (35741 for PlayEngine64, 35740 for
+                    // PlayEngine), matching which engine process is checked for above.
                     var uri = string.Format("http://127.0.0.1:{0}/api/play", apiPort);
                     // json文字列をHttpリクエストに乗せる
                     var content = new StringContent(JsonConvert.SerializeObject(ProcessData), Encoding.UTF8);

@@ -72,6 +72,7 @@ namespace Yukarinette.Distribution.Plugin
             // Settings are written back only here, so changes made in the option window persist
             // only if the host calls Closed.
             mConfigManager.Save(this.Name);
+            (mVoiceroidManager as System.IDisposable)?.Dispose();
             YukarinetteLogger.Instance.Debug("end.");
         }
 

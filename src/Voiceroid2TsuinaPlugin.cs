@@ -61,6 +61,7 @@ namespace Yukarinette.Distribution.Plugin
 
             // Loaded is assumed to have run first; otherwise mConfigManager is null here.
             this.mConfigManager.Save(Name);
+            (this.mVoiceroidManager as System.IDisposable)?.Dispose();
 
             YukarinetteLogger.Instance.Debug("end.");
         }

@@ -65,6 +65,7 @@ namespace Yukarinette.Distribution.Plugin
             // Settings persist only when the host calls Closed, so edits are lost if the host
             // exits without it.
             mConfigManager.Save(this.Name);
+            (mVoiceroidManager as System.IDisposable)?.Dispose();
             YukarinetteLogger.Instance.Debug("end.");
         }
 

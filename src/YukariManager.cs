@@ -28,10 +28,9 @@ namespace Yukarinette.Distribution.Plugin
         private static SpeechEngineInfo[] LibraryNames = null;
 
         /// <summary>
-        /// Static and overwritten by each constructor, so the last instance created decides engine
-        /// and library for all.
+        /// Set by the constructor, so each instance keeps the engine and library of its own name.
         /// </summary>
-        private static string _LibraryName = "";
+        private string _LibraryName = "";
 
         private HttpClient netclient;
 
@@ -215,9 +214,9 @@ namespace Yukarinette.Distribution.Plugin
                             {
                                 datalist2.Add("");
                             }
-                            if (datalist2[0] != "")
+                            // A repeated word keeps its first reading; the rows after it are still read.
+                            if (datalist2[0] != "" && !DicDataList.ContainsKey(datalist2[0]))
                             {
-                                // A duplicate key throws and ends the read; earlier entries stay.
                                 DicDataList.Add(datalist2[0], datalist2[1]);
                             }
                         }
@@ -324,9 +323,8 @@ namespace Yukarinette.Distribution.Plugin
                     playengine = "PE64";
                     playexe = "PlayEngine64.exe";
                 }
-                // The running check uses this process's bitness, which may differ from the exe
-                // chosen above.
-                if (Process.GetProcessesByName(Environment.Is64BitProcess ? "PlayEngine64" : "PlayEngine").Length == 0)
+                // The running check looks for the helper chosen above.
+                if (Process.GetProcessesByName(playengine == "PE64" ? "PlayEngine64" : "PlayEngine").Length == 0)
                 {
                     ProcessStartInfo psi = new ProcessStartInfo();
                     psi.FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), playengine ?? "", playexe ?? "");
@@ -342,9 +340,8 @@ namespace Yukarinette.Distribution.Plugin
 
                 using (var message = new HttpRequestMessage())
                 {
-                    // The port follows only this process's bitness: 35741 for 64-bit, 35740
-                    // otherwise.
-                    int APIport = Environment.Is64BitProcess ? 35741 : 35740;
+                    // The port is the chosen helper's: 35741 for PlayEngine64, 35740 otherwise.
+                    int APIport = playengine == "PE64" ? 35741 : 35740;
                     string playUrl = String.Format("http://127.0.0.1:{0}/api/play", APIport);
                     HttpContent content = new StringContent(JsonConvert.SerializeObject(dic), Encoding.UTF8);
                     var response = netclient.PostAsync(playUrl, content).ConfigureAwait(false).GetAwaiter().GetResult();

@@ -59,16 +59,23 @@ namespace Yukarinette.Tests
 
         [Theory]
         [MemberData(nameof(PluginRun.AllPlugins), MemberType = typeof(PluginRun))]
-        public void ChangedRuleFileIsUsedForTheNextPhrase(Type pluginType)
+        public void ChangedRuleAndDictionaryFilesAreUsedForTheNextPhrase(Type pluginType)
         {
             using (var run = new PluginRun(pluginType))
             {
                 run.Data.CSVFile = run.WriteFile("rules.csv", "完全,テスト,,1.5");
-                Assert.Equal(1.5f, (float)run.Speak("テスト")["Pitch"]);
+                run.Data.DicFile = run.WriteFile("dic.csv", "テスト,てすと");
+                var first = run.Speak("テスト");
+                Assert.Equal(1.5f, (float)first["Pitch"]);
+                Assert.Equal("てすと", (string)first["Text"]);
 
                 run.WriteFile("rules.csv", "完全,テスト,,0.5");
+                run.WriteFile("dic.csv", "テスト,しけん");
                 File.SetLastWriteTime(run.Data.CSVFile, DateTime.Now.AddMinutes(1));
-                Assert.Equal(0.5f, (float)run.Speak("テスト")["Pitch"]);
+                File.SetLastWriteTime(run.Data.DicFile, DateTime.Now.AddMinutes(1));
+                var second = run.Speak("テスト");
+                Assert.Equal(0.5f, (float)second["Pitch"]);
+                Assert.Equal("しけん", (string)second["Text"]);
             }
         }
     }
