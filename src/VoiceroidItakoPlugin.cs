@@ -31,7 +31,7 @@ namespace Yukarinette.Distribution.Plugin
             get { return "VOICEROID2/東北 イタコ"; }
         }
 
-        /// <summary>プラグインGUID取得</summary>>
+        /// <summary>プラグインGUID取得</summary>
         public override string GUID
         {
             get { return "FDC042BD-CE16-4313-86B7-F49B06757F35"; }
