@@ -195,9 +195,9 @@ namespace Yukarinette.Distribution.Plugin
                     CSVloaded = true;
                 }
             }
-            catch (Exception e2)
+            catch (Exception e)
             {
-                YukarinetteLogger.Instance.Debug("[ERROR] CSV更新確認or読込失敗:" + e2.Message);
+                YukarinetteLogger.Instance.Debug("[ERROR] CSV更新確認or読込失敗:" + e.Message);
             }
             try
             {
@@ -236,9 +236,9 @@ namespace Yukarinette.Distribution.Plugin
                         YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
                         dtDicUpdate = fileInfo2.LastWriteTime;
                     }
-                    catch (Exception e3)
+                    catch (Exception e)
                     {
-                        YukarinetteLogger.Instance.Debug("[ERROR] ファイル読み込み失敗 " + e3.Message);
+                        YukarinetteLogger.Instance.Debug("[ERROR] ファイル読み込み失敗 " + e.Message);
                     }
                     finally
                     {
@@ -247,9 +247,9 @@ namespace Yukarinette.Distribution.Plugin
                     Dicloaded = true;
                 }
             }
-            catch (Exception e4)
+            catch (Exception e)
             {
-                YukarinetteLogger.Instance.Debug("[ERROR] CSV更新確認or読込失敗:" + e4.Message);
+                YukarinetteLogger.Instance.Debug("[ERROR] CSV更新確認or読込失敗:" + e.Message);
             }
             String preset = Data.VoicePreset;
             float speed = Data.Speed;
@@ -295,9 +295,9 @@ namespace Yukarinette.Distribution.Plugin
                     }
                 }
             }
-            catch (Exception e7)
+            catch (Exception e)
             {
-                YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + row + "行):" + e7.Message);
+                YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + row + "行):" + e.Message);
                 comparestring = text;
             }
             // Replacements run in dictionary order, so a later entry can rewrite text an earlier

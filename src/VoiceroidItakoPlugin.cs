@@ -154,7 +154,7 @@ namespace Yukarinette.Distribution.Plugin
             try
             {
                 var fi = new FileInfo(Data.CSVFile);
-                try { this.dtUpdate = fi.LastWriteTime; } catch (Exception ex2) { this.dtUpdate = fi.CreationTime; }
+                try { this.dtUpdate = fi.LastWriteTime; } catch (Exception) { this.dtUpdate = fi.CreationTime; }
                 if (!CSVloaded || (dt1.ToFileTime() != this.dtUpdate.ToFileTime()))
                 {
                     judgeDataList.Clear();
@@ -192,17 +192,17 @@ namespace Yukarinette.Distribution.Plugin
                         Yukarinette.YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
                         this.dtUpdate = fi.LastWriteTime;
                     }
-                    catch (Exception e1) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] ファイル読み込み失敗 " + e1.Message); }
+                    catch (Exception e) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] ファイル読み込み失敗 " + e.Message); }
                     finally { sr?.Close(); }
                     this.CSVloaded = true;
                 }
             }
-            catch (Exception e5) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] CSV更新確認or読込失敗:" + e5.Message); }
+            catch (Exception e) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] CSV更新確認or読込失敗:" + e.Message); }
 
             try
             {
                 var fi = new FileInfo(Data.DicFile);
-                try { this.dtDicUpdate = fi.LastWriteTime; } catch (Exception ex2) { this.dtDicUpdate = fi.CreationTime; }
+                try { this.dtDicUpdate = fi.LastWriteTime; } catch (Exception) { this.dtDicUpdate = fi.CreationTime; }
                 if (!Dicloaded || (dt2.ToFileTime() != this.dtDicUpdate.ToFileTime()))
                 {
                     DicDataList.Clear();
@@ -221,12 +221,12 @@ namespace Yukarinette.Distribution.Plugin
                         Yukarinette.YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
                         this.dtDicUpdate = fi.LastWriteTime;
                     }
-                    catch (Exception e1) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] ファイル読み込み失敗 " + e1.Message); }
+                    catch (Exception e) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] ファイル読み込み失敗 " + e.Message); }
                     finally { sr?.Close(); }
                     this.Dicloaded = true;
                 }
             }
-            catch (Exception e5) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] CSV更新確認or読込失敗:" + e5.Message); }
+            catch (Exception e) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] CSV更新確認or読込失敗:" + e.Message); }
 
             var voicepreset = Data.VoicePreset;
             var pSpeed = Data.Speed; var pPitch = Data.Pitch; var pAccent = Data.Accent; var pVolume = Data.Volume;
@@ -260,7 +260,7 @@ namespace Yukarinette.Distribution.Plugin
                     }
                 }
             }
-            catch (Exception e5) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + idx + "行):" + e5.Message); work_text = text; }
+            catch (Exception e) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + idx + "行):" + e.Message); work_text = text; }
 
             // Replacements run on the original text with its spaces, in dictionary order, so one
             // replacement can change the result of an earlier one.
@@ -310,7 +310,7 @@ namespace Yukarinette.Distribution.Plugin
                     this.netclient.PostAsync(url, content).ConfigureAwait(false).GetAwaiter().GetResult().Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                 }
             }
-            catch (Exception e3) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] 実行失敗2：" + e3.Message); }
+            catch (Exception e) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] 実行失敗2：" + e.Message); }
             Yukarinette.YukarinetteLogger.Instance.Debug("end.");
         }
     }
