@@ -34,7 +34,7 @@ namespace Yukarinette.Distribution.Plugin
         /// <summary>
         /// Split on '/' later; index 1 must exist.
         /// </summary>
-        private string _LibraryName = "";
+        private string _VoiceroidName = "";
 
         private HttpClient netclient;
 
@@ -46,7 +46,7 @@ namespace Yukarinette.Distribution.Plugin
         public GyMikotoManager(string voiceroidName)
             : base(voiceroidName)
         {
-            _LibraryName = voiceroidName;
+            _VoiceroidName = voiceroidName;
             YukarinetteLogger.Instance.Debug("start.");
 
             try
@@ -283,7 +283,7 @@ namespace Yukarinette.Distribution.Plugin
             var Accent = Data.Accent;
             var Volume = Data.Volume;
 
-            var EngineName = _LibraryName.Split('/');
+            var nameParts = _VoiceroidName.Split('/');
             var NoSettings = Data.NoSettings;
 
             var tmpCheck = text;
@@ -307,7 +307,7 @@ namespace Yukarinette.Distribution.Plugin
                             {
                                 // The preset is accepted only if it starts with the library name;
                                 // otherwise the form preset remains.
-                                if (!String.IsNullOrEmpty(judgeData.Preset) && judgeData.Preset.IndexOf(EngineName[1]) == 0) // 先頭がEngine1名と一致のみ。
+                                if (!String.IsNullOrEmpty(judgeData.Preset) && judgeData.Preset.IndexOf(nameParts[1]) == 0) // 先頭がEngine1名と一致のみ。
                                 {
                                     Preset = judgeData.Preset;
                                 }
@@ -364,8 +364,8 @@ namespace Yukarinette.Distribution.Plugin
                     ["NoSettings"] = NoSettings,
 
                     ["Text"] = text,
-                    ["Engine1"] = EngineName[1],
-                    ["Engine2"] = EngineName[0],
+                    ["Engine1"] = nameParts[1],
+                    ["Engine2"] = nameParts[0],
                 };
 
                 // プリセット指定ならプリセット名にして返す（空はここには来ないはず）

@@ -40,7 +40,7 @@ namespace Yukarinette.Distribution.Plugin
         /// Holds the plugin name in the form "engine/library"; SpeechControl splits it on '/' and
         /// reads index 1, so a name without a slash makes that index throw.
         /// </summary>
-        private string _LibraryName = "";
+        private string _VoiceroidName = "";
 
         private HttpClient netclient;
 
@@ -55,7 +55,7 @@ namespace Yukarinette.Distribution.Plugin
         public V2TsuinaManager(string voiceroidName)
             : base(voiceroidName)
         {
-            _LibraryName = voiceroidName;
+            _VoiceroidName = voiceroidName;
             YukarinetteLogger.Instance.Debug("start.");
 
             try
@@ -315,7 +315,7 @@ namespace Yukarinette.Distribution.Plugin
             var Accent = Data.Accent;
             var Volume = Data.Volume;
 
-            var EngineName = _LibraryName.Split('/');
+            var nameParts = _VoiceroidName.Split('/');
             var NoSettings = Data.NoSettings;
 
             // The keyword check uses this space-free copy; the spoken text keeps its spaces.
@@ -345,7 +345,7 @@ namespace Yukarinette.Distribution.Plugin
                                 // A rule's preset is used only when it starts with this plugin's
                                 // library name (e.g. an "X" preset under "Y/X"); its pitch, speed,
                                 // accent and volume apply either way.
-                                if (!String.IsNullOrEmpty(judgeData.Preset) && judgeData.Preset.IndexOf(EngineName[1]) == 0) // 先頭がEngine1名と一致のみ。
+                                if (!String.IsNullOrEmpty(judgeData.Preset) && judgeData.Preset.IndexOf(nameParts[1]) == 0) // 先頭がEngine1名と一致のみ。
                                 {
                                     Preset = judgeData.Preset;
                                 }
@@ -404,8 +404,8 @@ namespace Yukarinette.Distribution.Plugin
                     ["NoSettings"] = NoSettings,
 
                     ["Text"] = text,
-                    ["Engine1"] = EngineName[1],
-                    ["Engine2"] = EngineName[0],
+                    ["Engine1"] = nameParts[1],
+                    ["Engine2"] = nameParts[0],
                 };
 
                 // プリセット指定ならプリセット名にして返す（空はここには来ないはず）

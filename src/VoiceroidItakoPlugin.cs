@@ -105,13 +105,13 @@ namespace Yukarinette.Distribution.Plugin
         private static Dictionary<string, string> DicDataList = new Dictionary<string, string>();
         private DateTime dtDicUpdate = new DateTime(0);
         private static Speech.SpeechEngineInfo[] LibraryNames = null;
-        private string _LibraryName = "";
+        private string _VoiceroidName = "";
         private HttpClient netclient;
         bool CSVloaded;
         bool Dicloaded;
         public V2ItakoManager(string voiceroidName) : base(voiceroidName)
         {
-            _LibraryName = voiceroidName;
+            _VoiceroidName = voiceroidName;
             Yukarinette.YukarinetteLogger.Instance.Debug("start.");
             // If this call throws, LibraryNames stays null, and the 64-bit check below then throws
             // in turn; the catch there logs it and no speech is played.
@@ -148,14 +148,14 @@ namespace Yukarinette.Distribution.Plugin
             Yukarinette.YukarinetteLogger.Instance.Debug("start. text=" + text);
             // The previous timestamps are captured first, because the change check below compares
             // them with the file's current time.
-            DateTime dt1 = this.dtUpdate;
-            DateTime dt2 = this.dtDicUpdate;
+            DateTime dtOld = this.dtUpdate;
+            DateTime dtOldDic = this.dtDicUpdate;
 
             try
             {
                 var fi = new FileInfo(Data.CSVFile);
                 try { this.dtUpdate = fi.LastWriteTime; } catch (Exception) { this.dtUpdate = fi.CreationTime; }
-                if (!CSVloaded || (dt1.ToFileTime() != this.dtUpdate.ToFileTime()))
+                if (!CSVloaded || (dtOld.ToFileTime() != this.dtUpdate.ToFileTime()))
                 {
                     judgeDataList.Clear();
                     StreamReader sr = null;
@@ -163,29 +163,29 @@ namespace Yukarinette.Distribution.Plugin
                     {
                         // The stored timestamp is put back to the previous value until the read
                         // succeeds, so a failed read is tried again on the next call.
-                        this.dtUpdate = dt1;
+                        this.dtUpdate = dtOld;
                         sr = new StreamReader(Data.CSVFile, Encoding.GetEncoding("Shift_JIS"));
                         while (!sr.EndOfStream)
                         {
                             // Quotes are removed before splitting, so a quoted field that contains
                             // a comma is still split into two columns.
-                            var DataString = sr.ReadLine().Replace("\"", "").Split(',').ToList();
-                            while (DataString.Count < 9) DataString.Add("");
+                            var datalist = sr.ReadLine().Replace("\"", "").Split(',').ToList();
+                            while (datalist.Count < 9) datalist.Add("");
                             CSVDataList newData = new CSVDataList();
                             // Rows with an empty mode or an empty keyword are dropped; any other
                             // mode text is kept with RunMode 0, which never matches.
-                            if (!string.IsNullOrEmpty(DataString[0]) && !string.IsNullOrEmpty(DataString[1]))
+                            if (!string.IsNullOrEmpty(datalist[0]) && !string.IsNullOrEmpty(datalist[1]))
                             {
                                 newData.RunMode = 0;
-                                if (DataString[0].Trim() == "完全") newData.RunMode = 1;
-                                if (DataString[0].Trim() == "一部") newData.RunMode = 2;
-                                DataString[1] = DataString[1].Replace(" ", "");
-                                newData.Keyword = DataString[1];
+                                if (datalist[0].Trim() == "完全") newData.RunMode = 1;
+                                if (datalist[0].Trim() == "一部") newData.RunMode = 2;
+                                datalist[1] = datalist[1].Replace(" ", "");
+                                newData.Keyword = datalist[1];
                                 // An empty column falls back to the configured default, and each
                                 // value stays at the default unless TryParse succeeds.
-                                newData.Preset = string.IsNullOrEmpty(DataString[2]) ? Data.VoicePreset : DataString[2];
+                                newData.Preset = string.IsNullOrEmpty(datalist[2]) ? Data.VoicePreset : datalist[2];
                                 newData.Pitch = Data.Pitch; newData.Speed = Data.Speed; newData.Accent = Data.Accent; newData.Volume = Data.Volume;
-                                float parsed; if (float.TryParse(DataString[3], out parsed)) newData.Pitch = parsed; if (float.TryParse(DataString[4], out parsed)) newData.Speed = parsed; if (float.TryParse(DataString[5], out parsed)) newData.Accent = parsed; if (float.TryParse(DataString[6], out parsed)) newData.Volume = parsed;
+                                float parsed; if (float.TryParse(datalist[3], out parsed)) newData.Pitch = parsed; if (float.TryParse(datalist[4], out parsed)) newData.Speed = parsed; if (float.TryParse(datalist[5], out parsed)) newData.Accent = parsed; if (float.TryParse(datalist[6], out parsed)) newData.Volume = parsed;
                                 judgeDataList.Add(newData);
                             }
                         }
@@ -203,20 +203,20 @@ namespace Yukarinette.Distribution.Plugin
             {
                 var fi = new FileInfo(Data.DicFile);
                 try { this.dtDicUpdate = fi.LastWriteTime; } catch (Exception) { this.dtDicUpdate = fi.CreationTime; }
-                if (!Dicloaded || (dt2.ToFileTime() != this.dtDicUpdate.ToFileTime()))
+                if (!Dicloaded || (dtOldDic.ToFileTime() != this.dtDicUpdate.ToFileTime()))
                 {
                     DicDataList.Clear();
                     StreamReader sr = null;
                     try
                     {
-                        this.dtDicUpdate = dt2;
+                        this.dtDicUpdate = dtOldDic;
                         sr = new StreamReader(Data.DicFile, Encoding.GetEncoding("Shift_JIS"));
                         while (!sr.EndOfStream)
                         {
-                            var DataString = sr.ReadLine().Replace("\"", "").Split(',').ToList();
-                            while (DataString.Count < 2) DataString.Add("");
+                            var datalist = sr.ReadLine().Replace("\"", "").Split(',').ToList();
+                            while (datalist.Count < 2) datalist.Add("");
                             // A repeated word keeps its first reading; the rows after it are still read.
-                            if (DataString[0] != "" && !DicDataList.ContainsKey(DataString[0])) DicDataList.Add(DataString[0], DataString[1]);
+                            if (datalist[0] != "" && !DicDataList.ContainsKey(datalist[0])) DicDataList.Add(datalist[0], datalist[1]);
                         }
                         Yukarinette.YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
                         this.dtDicUpdate = fi.LastWriteTime;
@@ -230,8 +230,8 @@ namespace Yukarinette.Distribution.Plugin
 
             var voicepreset = Data.VoicePreset;
             var pSpeed = Data.Speed; var pPitch = Data.Pitch; var pAccent = Data.Accent; var pVolume = Data.Volume;
-            // Name is "VOICEROID2/東北 イタコ", so LCinfo[0] is "VOICEROID2" and LCinfo[1] is "東北 イタコ".
-            var LCinfo = _LibraryName.Split('/');
+            // Name is "VOICEROID2/東北 イタコ", so nameParts[0] is "VOICEROID2" and nameParts[1] is "東北 イタコ".
+            var nameParts = _VoiceroidName.Split('/');
             var NoSettings = Data.NoSettings;
 
             var work_text = text;
@@ -251,7 +251,7 @@ namespace Yukarinette.Distribution.Plugin
                             // null, IndexOf throws and the default values are used.
                             if ((crow.RunMode == 1 && (work_text == crow.Keyword.TrimStart().TrimEnd())) || (crow.RunMode == 2 && work_text.IndexOf(crow.Keyword) >= 0))
                             {
-                                if (!string.IsNullOrEmpty(crow.Preset) && crow.Preset.IndexOf(LCinfo[1]) == 0) voicepreset = crow.Preset;
+                                if (!string.IsNullOrEmpty(crow.Preset) && crow.Preset.IndexOf(nameParts[1]) == 0) voicepreset = crow.Preset;
                                 pSpeed = crow.Speed; pPitch = crow.Pitch; pAccent = crow.Accent; pVolume = crow.Volume;
                                 Yukarinette.YukarinetteLogger.Instance.Debug("[INFO] 最終判断(" + idx + "行): 認識文字＝" + text);
                                 break;
@@ -273,7 +273,7 @@ namespace Yukarinette.Distribution.Plugin
             {
                 var data = new System.Collections.Generic.Dictionary<string, object>();
                 data["Speed"] = pSpeed; data["Pitch"] = pPitch; data["Accent"] = pAccent; data["Volume"] = pVolume;
-                data["NoSettings"] = NoSettings; data["Text"] = text; data["Engine1"] = LCinfo[1]; data["Engine2"] = LCinfo[0];
+                data["NoSettings"] = NoSettings; data["Text"] = text; data["Engine1"] = nameParts[1]; data["Engine2"] = nameParts[0];
                 if (!string.IsNullOrEmpty(voicepreset)) data["Engine1"] = voicepreset;
                 var prefix = "PE"; var playengine = "PlayEngine.exe";
                 // The 64-bit helper is chosen when the engine entry that matches Engine1 and

@@ -30,7 +30,7 @@ namespace Yukarinette.Distribution.Plugin
         /// <summary>
         /// Set by the constructor, so each instance keeps the engine and library of its own name.
         /// </summary>
-        private string _LibraryName = "";
+        private string _VoiceroidName = "";
 
         private HttpClient netclient;
 
@@ -45,7 +45,7 @@ namespace Yukarinette.Distribution.Plugin
         public YukariManager(string voiceroidName)
             : base(voiceroidName)
         {
-            _LibraryName = voiceroidName;
+            _VoiceroidName = voiceroidName;
             YukarinetteLogger.Instance.Debug("start.");
             try
             {
@@ -71,9 +71,9 @@ namespace Yukarinette.Distribution.Plugin
             }
             try
             {
-                HttpClientHandler clienthander = new HttpClientHandler();
-                clienthander.UseProxy = false;
-                netclient = new HttpClient(clienthander);
+                HttpClientHandler clientHandler = new HttpClientHandler();
+                clientHandler.UseProxy = false;
+                netclient = new HttpClient(clientHandler);
                 netclient.DefaultRequestHeaders.ExpectContinue = false;
                 // Closing each connection avoids reusing a stale socket after the helper restarts.
                 netclient.DefaultRequestHeaders.ConnectionClose = true;
@@ -243,7 +243,7 @@ namespace Yukarinette.Distribution.Plugin
             float pitch = Data.Pitch;
             float accent = Data.Accent;
             float volume = Data.Volume;
-            string[] AE = _LibraryName.Split('/');
+            string[] nameParts = _VoiceroidName.Split('/');
             bool NoSetting = Data.NoSettings;
             string comparestring = text;
             // Spaces are ignored for matching only; the spoken text keeps them.
@@ -266,7 +266,7 @@ namespace Yukarinette.Distribution.Plugin
                         {
                             // A preset is taken only if it starts with this plugin's library name;
                             // the numbers apply regardless.
-                            if (!string.IsNullOrEmpty(item.Preset) && item.Preset.IndexOf(AE[1]) == 0)
+                            if (!string.IsNullOrEmpty(item.Preset) && item.Preset.IndexOf(nameParts[1]) == 0)
                             {
                                 preset = item.Preset;
                             }
@@ -304,30 +304,30 @@ namespace Yukarinette.Distribution.Plugin
                 dic["Volume"] = volume;
                 dic["NoSettings"] = NoSetting;
                 dic["Text"] = text;
-                dic["Engine1"] = AE[1];
+                dic["Engine1"] = nameParts[1];
                 // For "VOICEROID2/結月 ゆかり", Engine2 is "VOICEROID2" and Engine1 is "結月 ゆかり" unless
                 // a preset replaces it.
-                dic["Engine2"] = AE[0];
+                dic["Engine2"] = nameParts[0];
 
                 if (!string.IsNullOrEmpty(preset))
                 {
                     dic["Engine1"] = preset;
                 }
 
-                string playengine = "PE";
+                string platform = "PE";
                 string playexe = "PlayEngine.exe";
                 if (LibraryNames.Where(item => item.EngineName == (string)dic["Engine2"] && item.LibraryName == (string)dic["Engine1"]).Select(item => item.Is64BitProcess).Count() > 0 &&
                     LibraryNames.Where(item => item.EngineName == (string)dic["Engine2"] && item.LibraryName == (string)dic["Engine1"]).Select(item => item.Is64BitProcess).First() == true ||
                     Environment.Is64BitProcess)
                 {
-                    playengine = "PE64";
+                    platform = "PE64";
                     playexe = "PlayEngine64.exe";
                 }
                 // The running check looks for the helper chosen above.
-                if (Process.GetProcessesByName(playengine == "PE64" ? "PlayEngine64" : "PlayEngine").Length == 0)
+                if (Process.GetProcessesByName(platform == "PE64" ? "PlayEngine64" : "PlayEngine").Length == 0)
                 {
                     ProcessStartInfo psi = new ProcessStartInfo();
-                    psi.FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), playengine ?? "", playexe ?? "");
+                    psi.FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), platform ?? "", playexe ?? "");
                     psi.CreateNoWindow = true;
                     psi.UseShellExecute = true;
                     psi.WorkingDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
@@ -341,7 +341,7 @@ namespace Yukarinette.Distribution.Plugin
                 using (var message = new HttpRequestMessage())
                 {
                     // The port is the chosen helper's: 35741 for PlayEngine64, 35740 otherwise.
-                    int APIport = playengine == "PE64" ? 35741 : 35740;
+                    int APIport = platform == "PE64" ? 35741 : 35740;
                     string playUrl = String.Format("http://127.0.0.1:{0}/api/play", APIport);
                     HttpContent content = new StringContent(JsonConvert.SerializeObject(dic), Encoding.UTF8);
                     var response = netclient.PostAsync(playUrl, content).ConfigureAwait(false).GetAwaiter().GetResult();
