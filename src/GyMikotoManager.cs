@@ -317,7 +317,7 @@ namespace Yukarinette.Distribution.Plugin
                                 Accent = judgeData.Accent;
                                 Volume = judgeData.Volume;
 
-                                YukarinetteLogger.Instance.Debug("[INFO] 最終判断(" + i.ToString() + "行): 認識文字＝" + text);
+                                YukarinetteLogger.Instance.Debug("[INFO] 最終判断(" + i + "行): 認識文字＝" + text);
                                 break;
                             }
                         }
@@ -326,7 +326,7 @@ namespace Yukarinette.Distribution.Plugin
             }
             catch (Exception ex)
             {
-                YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + i.ToString() + "行):" + ex.Message);
+                YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + i + "行):" + ex.Message);
                 tmpCheck = text;
             }
             #endregion
@@ -394,18 +394,15 @@ namespace Yukarinette.Distribution.Plugin
                     Thread.Sleep(3000);
                 }
 
-                using (var request = new HttpRequestMessage())
-                {
-                    // プレイエンジンのAPIポート番号を決める
-                    var apiPort = 35740;
-                    var uri = string.Format("http://127.0.0.1:{0}/api/play", apiPort);
-                    // json文字列をHttpリクエストに乗せる
-                    var content = new StringContent(JsonConvert.SerializeObject(ProcessData), Encoding.UTF8);
-                    // プレイエンジンにリクエストを送信する
-                    var response = netclient.PostAsync(uri, content).ConfigureAwait(false).GetAwaiter().GetResult();
-                    // プレイエンジンのレスポンスをデコードする
-                    var decodedResponse = response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
-                }
+                // プレイエンジンのAPIポート番号を決める
+                var apiPort = 35740;
+                var uri = string.Format("http://127.0.0.1:{0}/api/play", apiPort);
+                // json文字列をHttpリクエストに乗せる
+                var content = new StringContent(JsonConvert.SerializeObject(ProcessData), Encoding.UTF8);
+                // プレイエンジンにリクエストを送信する
+                var response = netclient.PostAsync(uri, content).ConfigureAwait(false).GetAwaiter().GetResult();
+                // プレイエンジンのレスポンスをデコードする
+                response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
 
             }
             catch (Exception ex)

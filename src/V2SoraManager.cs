@@ -276,7 +276,7 @@ namespace Yukarinette.Distribution.Plugin
                         // Rows are tried in file order and the first match wins. Mode 1 needs the
                         // whole utterance equal to the keyword; mode 2 only needs it to contain
                         // the keyword.
-                        if (item.RunMode == 1 && (comparestring == item.Keyword.TrimStart(new char[0]).TrimEnd(new char[0])) || item.RunMode == 2 && comparestring.IndexOf(item.Keyword) >= 0)
+                        if (item.RunMode == 1 && (comparestring == item.Keyword.TrimStart().TrimEnd()) || item.RunMode == 2 && comparestring.IndexOf(item.Keyword) >= 0)
                         {
                             // A row's preset is used only if it starts with this plugin's library
                             // name, so a preset for the other voice is ignored, but its numbers
@@ -336,7 +336,7 @@ namespace Yukarinette.Distribution.Plugin
                 // The 64-bit helper is chosen if the matched library is 64-bit or this process is
                 // 64-bit.
                 if (LibraryNames.Where(item => item.EngineName == (string)dic["Engine2"] && item.LibraryName == (string)dic["Engine1"]).Select(item => item.Is64BitProcess).Count() > 0 &&
-                    LibraryNames.Where(item => item.EngineName == (string)dic["Engine2"] && item.LibraryName == (string)dic["Engine1"]).Select(item => item.Is64BitProcess).First() == true ||
+                    LibraryNames.Where(item => item.EngineName == (string)dic["Engine2"] && item.LibraryName == (string)dic["Engine1"]).Select(item => item.Is64BitProcess).First() ||
                     Environment.Is64BitProcess)
                 {
                     platform = "PE64";
@@ -346,7 +346,7 @@ namespace Yukarinette.Distribution.Plugin
                 if (Process.GetProcessesByName(platform == "PE64" ? "PlayEngine64" : "PlayEngine").Length == 0)
                 {
                     ProcessStartInfo psi = new ProcessStartInfo();
-                    psi.FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), platform ?? "", playexe ?? "");
+                    psi.FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), platform, playexe);
                     psi.CreateNoWindow = true;
                     psi.UseShellExecute = true;
                     psi.WorkingDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
@@ -357,16 +357,13 @@ namespace Yukarinette.Distribution.Plugin
                     System.Threading.Thread.Sleep(3000);
                 }
 
-                using (var message = new HttpRequestMessage())
-                {
-                    // The port is the chosen helper's: 35741 for PlayEngine64, 35740 otherwise.
-                    int APIport = platform == "PE64" ? 35741 : 35740;
-                    string playUrl = String.Format("http://127.0.0.1:{0}/api/play", APIport);
-                    HttpContent content = new StringContent(JsonConvert.SerializeObject(dic), Encoding.UTF8);
-                    // Any HTTP status is accepted; only a thrown error or timeout is logged.
-                    var response = netclient.PostAsync(playUrl, content).ConfigureAwait(false).GetAwaiter().GetResult();
-                    var responseString = response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
-                }
+                // The port is the chosen helper's: 35741 for PlayEngine64, 35740 otherwise.
+                int APIport = platform == "PE64" ? 35741 : 35740;
+                string playUrl = String.Format("http://127.0.0.1:{0}/api/play", APIport);
+                HttpContent content = new StringContent(JsonConvert.SerializeObject(dic), Encoding.UTF8);
+                // Any HTTP status is accepted; only a thrown error or timeout is logged.
+                var response = netclient.PostAsync(playUrl, content).ConfigureAwait(false).GetAwaiter().GetResult();
+                response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
             }
             catch (Exception e)
             {

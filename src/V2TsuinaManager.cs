@@ -355,7 +355,7 @@ namespace Yukarinette.Distribution.Plugin
                                 Accent = judgeData.Accent;
                                 Volume = judgeData.Volume;
 
-                                YukarinetteLogger.Instance.Debug("[INFO] 最終判断(" + i.ToString() + "行): 認識文字＝" + text);
+                                YukarinetteLogger.Instance.Debug("[INFO] 最終判断(" + i + "行): 認識文字＝" + text);
                                 break;
                             }
                         }
@@ -364,7 +364,7 @@ namespace Yukarinette.Distribution.Plugin
             }
             catch (Exception ex)
             {
-                YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + i.ToString() + "行):" + ex.Message);
+                YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + i + "行):" + ex.Message);
                 tmpCheck = text;
             }
             #endregion
@@ -445,23 +445,19 @@ namespace Yukarinette.Distribution.Plugin
                     Thread.Sleep(3000);
                 }
 
-                // The request object is never sent; PostAsync builds its own request.
-                using (var request = new HttpRequestMessage())
-                {
-                    // プレイエンジンのAPIポート番号を決める
-                    var apiPort = platform == "PE64"
-                        ? 35741
-                        : 35740;
-                    // The port is the chosen engine's (35741 for PlayEngine64, 35740 for
-                    // PlayEngine), matching which engine process is checked for above.
-                    var uri = string.Format("http://127.0.0.1:{0}/api/play", apiPort);
-                    // json文字列をHttpリクエストに乗せる
-                    var content = new StringContent(JsonConvert.SerializeObject(ProcessData), Encoding.UTF8);
-                    // プレイエンジンにリクエストを送信する
-                    var response = netclient.PostAsync(uri, content).ConfigureAwait(false).GetAwaiter().GetResult();
-                    // プレイエンジンのレスポンスをデコードする
-                    var decodedResponse = response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
-                }
+                // プレイエンジンのAPIポート番号を決める
+                var apiPort = platform == "PE64"
+                    ? 35741
+                    : 35740;
+                // The port is the chosen engine's (35741 for PlayEngine64, 35740 for
+                // PlayEngine), matching which engine process is checked for above.
+                var uri = string.Format("http://127.0.0.1:{0}/api/play", apiPort);
+                // json文字列をHttpリクエストに乗せる
+                var content = new StringContent(JsonConvert.SerializeObject(ProcessData), Encoding.UTF8);
+                // プレイエンジンにリクエストを送信する
+                var response = netclient.PostAsync(uri, content).ConfigureAwait(false).GetAwaiter().GetResult();
+                // プレイエンジンのレスポンスをデコードする
+                response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
 
             }
             catch (Exception ex)

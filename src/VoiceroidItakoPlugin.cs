@@ -271,7 +271,7 @@ namespace Yukarinette.Distribution.Plugin
 
             try
             {
-                var data = new System.Collections.Generic.Dictionary<string, object>();
+                var data = new Dictionary<string, object>();
                 data["Speed"] = pSpeed; data["Pitch"] = pPitch; data["Accent"] = pAccent; data["Volume"] = pVolume;
                 data["NoSettings"] = NoSettings; data["Text"] = text; data["Engine1"] = nameParts[1]; data["Engine2"] = nameParts[0];
                 if (!string.IsNullOrEmpty(voicepreset)) data["Engine1"] = voicepreset;
@@ -299,16 +299,13 @@ namespace Yukarinette.Distribution.Plugin
                     // starts more slowly, the first post fails and only an error is logged.
                     Thread.Sleep(3000);
                 }
-                using (var request = new HttpRequestMessage())
-                {
-                    // The port is the chosen helper's: 35741 for PlayEngine64, 35740 otherwise.
-                    var port = prefix == "PE64" ? 35741 : 35740;
-                    var url = string.Format("http://127.0.0.1:{0}/api/play", port);
-                    var content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(data), Encoding.UTF8);
-                    // The call blocks until a reply arrives; ConfigureAwait(false) keeps the
-                    // host's UI thread context from deadlocking the wait.
-                    this.netclient.PostAsync(url, content).ConfigureAwait(false).GetAwaiter().GetResult().Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
-                }
+                // The port is the chosen helper's: 35741 for PlayEngine64, 35740 otherwise.
+                var port = prefix == "PE64" ? 35741 : 35740;
+                var url = string.Format("http://127.0.0.1:{0}/api/play", port);
+                var content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(data), Encoding.UTF8);
+                // The call blocks until a reply arrives; ConfigureAwait(false) keeps the
+                // host's UI thread context from deadlocking the wait.
+                this.netclient.PostAsync(url, content).ConfigureAwait(false).GetAwaiter().GetResult().Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
             }
             catch (Exception e) { Yukarinette.YukarinetteLogger.Instance.Debug("[ERROR] 実行失敗2：" + e.Message); }
             Yukarinette.YukarinetteLogger.Instance.Debug("end.");

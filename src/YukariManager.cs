@@ -262,7 +262,7 @@ namespace Yukarinette.Distribution.Plugin
                         }
                         // First matching row in file order wins; mode 1 is whole-text equality,
                         // mode 2 is containment.
-                        if (item.RunMode == 1 && (comparestring == item.Keyword.TrimStart(new char[0]).TrimEnd(new char[0])) || item.RunMode == 2 && comparestring.IndexOf(item.Keyword) >= 0)
+                        if (item.RunMode == 1 && (comparestring == item.Keyword.TrimStart().TrimEnd()) || item.RunMode == 2 && comparestring.IndexOf(item.Keyword) >= 0)
                         {
                             // A preset is taken only if it starts with this plugin's library name;
                             // the numbers apply regardless.
@@ -317,7 +317,7 @@ namespace Yukarinette.Distribution.Plugin
                 string platform = "PE";
                 string playexe = "PlayEngine.exe";
                 if (LibraryNames.Where(item => item.EngineName == (string)dic["Engine2"] && item.LibraryName == (string)dic["Engine1"]).Select(item => item.Is64BitProcess).Count() > 0 &&
-                    LibraryNames.Where(item => item.EngineName == (string)dic["Engine2"] && item.LibraryName == (string)dic["Engine1"]).Select(item => item.Is64BitProcess).First() == true ||
+                    LibraryNames.Where(item => item.EngineName == (string)dic["Engine2"] && item.LibraryName == (string)dic["Engine1"]).Select(item => item.Is64BitProcess).First() ||
                     Environment.Is64BitProcess)
                 {
                     platform = "PE64";
@@ -327,7 +327,7 @@ namespace Yukarinette.Distribution.Plugin
                 if (Process.GetProcessesByName(platform == "PE64" ? "PlayEngine64" : "PlayEngine").Length == 0)
                 {
                     ProcessStartInfo psi = new ProcessStartInfo();
-                    psi.FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), platform ?? "", playexe ?? "");
+                    psi.FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), platform, playexe);
                     psi.CreateNoWindow = true;
                     psi.UseShellExecute = true;
                     psi.WorkingDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
@@ -338,15 +338,12 @@ namespace Yukarinette.Distribution.Plugin
                     System.Threading.Thread.Sleep(3000);
                 }
 
-                using (var message = new HttpRequestMessage())
-                {
-                    // The port is the chosen helper's: 35741 for PlayEngine64, 35740 otherwise.
-                    int APIport = platform == "PE64" ? 35741 : 35740;
-                    string playUrl = String.Format("http://127.0.0.1:{0}/api/play", APIport);
-                    HttpContent content = new StringContent(JsonConvert.SerializeObject(dic), Encoding.UTF8);
-                    var response = netclient.PostAsync(playUrl, content).ConfigureAwait(false).GetAwaiter().GetResult();
-                    var responseString = response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
-                }
+                // The port is the chosen helper's: 35741 for PlayEngine64, 35740 otherwise.
+                int APIport = platform == "PE64" ? 35741 : 35740;
+                string playUrl = String.Format("http://127.0.0.1:{0}/api/play", APIport);
+                HttpContent content = new StringContent(JsonConvert.SerializeObject(dic), Encoding.UTF8);
+                var response = netclient.PostAsync(playUrl, content).ConfigureAwait(false).GetAwaiter().GetResult();
+                response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
             }
             catch (Exception e)
             {
