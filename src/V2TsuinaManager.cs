@@ -427,7 +427,7 @@ namespace Yukarinette.Distribution.Plugin
                 }
 
                 // プレイエンジンが起動していなければプレイエンジンを起動する
-                if (Process.GetProcessesByName(platform == "PE64" ? "PlayEngine64" : "PlayEngine").Length == 0)
+                if (Process.GetProcessesByName(Path.GetFileNameWithoutExtension(playEngine)).Length == 0)
                 {
                     // UseShellExecute is true, so CreateNoWindow is ignored and WindowStyle
                     // controls visibility.

@@ -284,7 +284,7 @@ namespace Yukarinette.Distribution.Plugin
                     playengine = "PlayEngine64.exe";
                 }
                 // The running check looks for the helper chosen above.
-                if (Process.GetProcessesByName(prefix == "PE64" ? "PlayEngine64" : "PlayEngine").Length == 0)
+                if (Process.GetProcessesByName(Path.GetFileNameWithoutExtension(playengine)).Length == 0)
                 {
                     ProcessStartInfo procstartinfo = new ProcessStartInfo
                     {

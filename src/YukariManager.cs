@@ -324,7 +324,7 @@ namespace Yukarinette.Distribution.Plugin
                     playexe = "PlayEngine64.exe";
                 }
                 // The running check looks for the helper chosen above.
-                if (Process.GetProcessesByName(platform == "PE64" ? "PlayEngine64" : "PlayEngine").Length == 0)
+                if (Process.GetProcessesByName(Path.GetFileNameWithoutExtension(playexe)).Length == 0)
                 {
                     ProcessStartInfo psi = new ProcessStartInfo();
                     psi.FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), platform, playexe);
