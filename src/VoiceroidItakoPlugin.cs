@@ -230,7 +230,8 @@ namespace Yukarinette.Distribution.Plugin
 
             var voicepreset = Data.VoicePreset;
             var pSpeed = Data.Speed; var pPitch = Data.Pitch; var pAccent = Data.Accent; var pVolume = Data.Volume;
-            // Name is "VOICEROID2/東北 イタコ", so nameParts[0] is "VOICEROID2" and nameParts[1] is "東北 イタコ".
+            // Name is "VOICEROID2/東北 イタコ", so nameParts[0] is "VOICEROID2" and nameParts[1] is
+            // "東北 イタコ".
             var nameParts = _VoiceroidName.Split('/');
             var NoSettings = Data.NoSettings;
 
